@@ -1,0 +1,16 @@
+using System.Xml.Serialization;
+
+namespace appupdaterrules3
+{
+    public class XmlData
+    {
+        public long errorCode;
+        public bool pass;
+        public string urlFailureResolution = "";
+
+        public XmlData()
+        {
+            return;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using appupdatercommon.utilities;
+using System.Drawing;
+
+namespace appupdatercore.utility
+{
+    public class LookAndFeelManager : appupdatercommon.utilities.LookAndFeelManager
+    {
+        private LookAndFeelManager()
+        {
+
+        }
+
+        public static FontFamily FindInstalledFontFamily(string settingsBaseName)
+        {
+            string language = controllers.ApplicationController.Instance.GetLanguage(true);
+            string val = "";
+            if (!string.IsNullOrEmpty(language))
+            {
+                val += P5IManager.Instance.Value(settingsBaseName + "." + language) + ",";
+            }
+            val += P5IManager.Instance.Value(settingsBaseName);
+            return appupdatercommon.utilities.LookAndFeelManager.FindInstalledFontFamily(val);
+        }
+    }
+}

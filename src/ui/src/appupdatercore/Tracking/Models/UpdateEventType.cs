@@ -1,0 +1,8 @@
+namespace appupdatercore.Tracking.Models
+{
+    public enum UpdateEventType
+    {
+        UpdateDownload,
+        UpdateStart,
+    }
+}

@@ -1,0 +1,10 @@
+namespace appupdatercore.controllers
+{
+    public enum ApplicationActions
+    {
+        Accept,
+        Cancel,
+        MinimizeToTray,
+        Exit
+    }
+}
