@@ -53,7 +53,7 @@ namespace appupdatercore.applicationworkers
             success &= DownloadUpdates(buildsNode);
 
             WriteDocToConsole(success);
-            e.Result = new ApplicationWorkerResult(success ? MeldanixExitCode.Success : MeldanixExitCode.UpdateFailure);
+            e.Result = new ApplicationWorkerResult(success ? MeldanixExitCode.UpdateSuccessful : MeldanixExitCode.UpdateFailed);
         }
 
         private void WriteDocToConsole(bool success)

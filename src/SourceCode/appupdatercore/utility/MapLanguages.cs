@@ -7,14 +7,14 @@ namespace appupdatercore.utility
 {
     class MapLanguages
     {
-        public static string FindLanguage(bool bStripEnglish)
+        public static string FindLanguage(bool bStripEnglish, string languageFile)
         {
             CultureInfo ci_thread = CultureInfo.CurrentUICulture;
             string lcid = string.Format("0x{0:X4}", ci_thread.LCID);
             string lang = "";
             char[] s = "=".ToCharArray();
 
-            using (TextReader reader = File.OpenText(ApplicationController.Instance.Settings.LangIDFileName.Trim()))
+            using (TextReader reader = File.OpenText(languageFile))
             {
                 string str = reader.ReadLine();
 

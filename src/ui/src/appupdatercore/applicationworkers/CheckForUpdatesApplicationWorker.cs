@@ -126,7 +126,7 @@ namespace appupdatercore.applicationworkers
             }
 
             // only prepare a billboard for interactive UI sessions
-            if (ApplicationController.Instance.ExecutionRequest.Function == ExecutableFunction.None)
+            if (ApplicationController.Instance.ExecutionRequest.Function == ExecutionRequest.PrimaryFunction.None)
             {
                 return;
             }

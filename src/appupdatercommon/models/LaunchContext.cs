@@ -1,0 +1,11 @@
+namespace appupdatercommon.models
+{
+    public enum LaunchContext
+    {
+        Primary,
+        Normal,
+        Silent,
+        Plugin,
+        Bart
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace appupdatercommon.utilities
+{
+    public class CommandLineException : Exception
+    {
+        public CommandLineException(string message)
+            : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace appupdatercommon.utilities
+{
+    public enum ProxySettings
+    {
+        Default,
+        NoProxy,
+        SpecifiedProxy
+    }
+}

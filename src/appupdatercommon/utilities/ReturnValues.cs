@@ -1,0 +1,8 @@
+namespace appupdatercommon.utilities
+{
+    public enum ReturnValues
+    {
+        CommandLine = -13,
+        IncompatibleArguments = -14
+    }
+}
