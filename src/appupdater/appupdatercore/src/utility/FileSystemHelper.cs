@@ -172,6 +172,16 @@ namespace appupdatercore.utility
                 using (var zip = ZipFile.Read(zipFilename))
                 {
                     zip.ExtractAll(unzipFolder, ExtractExistingFileAction.OverwriteSilently);
+
+                    // Callers read an entry back as unzipFolder\name; where that is another file than the one extracted (Mono), copy it there.
+                    foreach (ZipEntry entry in zip)
+                    {
+                        string extracted = Path.Combine(unzipFolder, entry.FileName);
+                        if (!entry.IsDirectory && extracted != unzipFolder + "\\" + entry.FileName)
+                        {
+                            File.Copy(extracted, unzipFolder + "\\" + entry.FileName, true);
+                        }
+                    }
                 }
 
                 return true;
