@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.IO;
+using appupdatercore.utility;
+using Xunit;
+
+namespace AppUpdater.Tests
+{
+    public class CustomerFileTests
+    {
+        public CustomerFileTests()
+        {
+            Product.InitializeInProcess();
+        }
+
+        [Fact]
+        public void SettingsOfTheCustomerAndVariantOverrideTheDefaults()
+        {
+            string file = Path.Combine(Product.NewTempFolder(), "settings_test.xml");
+            File.WriteAllText(file,
+                "<settings>" +
+                "<module cust=\"acme\" var=\"v1\"><key name=\"c\" value=\"variant\" /></module>" +
+                "<module cust=\"default\" var=\"default\"><key name=\"a\" value=\"default\" /><key name=\"b\" value=\"default\" /><key name=\"c\" value=\"default\" /></module>" +
+                "<module cust=\"acme\" var=\"default\"><key name=\"b\" value=\"customer\" /><key name=\"c\" value=\"customer\" /></module>" +
+                "</settings>");
+
+            Dictionary<string, string> keys = new Dictionary<string, string>();
+            CustomerFileSupport.LoadSettings(file, "acme", "v1", keys);
+            Assert.Equal("default", keys["a"]);
+            Assert.Equal("customer", keys["b"]);
+            Assert.Equal("variant", keys["c"]);
+
+            keys.Clear();
+            CustomerFileSupport.LoadSettings(file, "other", "v1", keys);
+            Assert.Equal("default", keys["c"]);
+        }
+
+        [Fact]
+        public void StringsOfTheLanguageOverrideEnglishAtEachLevel()
+        {
+            string file = Path.Combine(Product.NewTempFolder(), "strings_test.xml");
+            string[] levels = { "default default en", "default default de", "acme default en", "acme default de", "acme v1 en", "acme v1 de" };
+            string xml = "<strings>";
+            for (int i = levels.Length - 1; i >= 0; i--)
+            {
+                string[] parts = levels[i].Split(' ');
+                xml += "<module cust=\"" + parts[0] + "\" var=\"" + parts[1] + "\" lang=\"" + parts[2] + "\">";
+                for (int key = 0; key <= i; key++)
+                {
+                    xml += "<string><substring name=\"k" + key + "\">" + levels[i] + "</substring></string>";
+                }
+                xml += "</module>";
+            }
+            File.WriteAllText(file, xml + "</strings>");
+
+            Dictionary<string, string> strings = new Dictionary<string, string>();
+            CustomerFileSupport.LoadStrings(file, "acme", "v1", "de", strings);
+            for (int key = 0; key < levels.Length; key++)
+            {
+                Assert.Equal(levels[levels.Length - 1], strings["k" + key]);
+            }
+
+            strings.Clear();
+            CustomerFileSupport.LoadStrings(file, "acme", "default", "en", strings);
+            Assert.Equal("acme default en", strings["k0"]);
+            Assert.Equal("acme default en", strings["k2"]);
+            Assert.False(strings.ContainsKey("k3"));
+        }
+
+        [Fact]
+        public void TokensAreReplacedFromTheShippedFiles()
+        {
+            // application.name is "MelvaTo"; the build id of the overrides file is 1.0.100.00
+            Assert.Equal("MelvaTo is up to date.", P5PManager.Instance.Value("no.update.found"));
+            Assert.Equal("unknown.key", P5PManager.Instance.Value("unknown.key"));
+            Assert.Equal("100", P5PManager.Instance.BDID);
+            Assert.Equal("http://host/100/feed", P5IManager.Instance.TokenReplace("http://host/{bdid}/feed"));
+            Assert.Equal("", P5IManager.Instance.TokenReplace("null"));
+            Assert.Equal("http://127.0.0.1:8642/MasterUpdateRecord.xml", P5IManager.Instance.Value("url.master.record"));
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using appupdatercommon.utilities;
+using appupdatercore.utility;
+using Xunit;
+
+namespace AppUpdater.Tests
+{
+    public class HostTests
+    {
+        [Fact]
+        public void RegistryReaderReadsValuesAndSubkeysOfAKey()
+        {
+            const string key = @"SOFTWARE\AppUpdaterTests\Reader";
+            using (Microsoft.Win32.RegistryKey written = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key))
+            {
+                written.SetValue("Path", "/opt/app");
+                written.SetValue("Install", 1);
+                written.CreateSubKey("first").Close();
+                written.CreateSubKey("second").Close();
+            }
+            try
+            {
+                RegistryReader reader = RegistryReader.Open(Registry.Hive.LocalMachine, key);
+                Assert.Equal("/opt/app", reader.Read("Path", default(string)));
+                Assert.Equal(1, reader.Read("Install", default(int?)));
+                Assert.Null(reader.Read("Missing", default(int?)));
+                Assert.Equal("other", reader.Read("Missing", "other"));
+                Assert.Equal(new[] { "first", "second" }, reader.SubKeys.OrderBy(name => name).ToArray());
+                Assert.Null(RegistryReader.Open(Registry.Hive.LocalMachine, key + @"\Missing"));
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\AppUpdaterTests");
+            }
+        }
+
+        [Fact]
+        public void DownloadUtilityHandsErrorsToTheCallerAndTells407Apart()
+        {
+            DownloadUtility download = new DownloadUtility();
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Thread server = new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (NetworkStream stream = client.GetStream())
+                {
+                    stream.Read(new byte[4096], 0, 4096);
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"p\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    stream.Write(answer, 0, answer.Length);
+                }
+            });
+            server.Start();
+
+            Exception error = null;
+            Assert.Null(download.DownloadText("http://127.0.0.1:" + port + "/key.xml", e => error = e, true, 0, 0));
+            Assert.IsType<ProxyAuthenticationRequiredException>(error);
+            server.Join();
+            listener.Stop();
+
+            error = null;
+            Assert.Null(download.DownloadText("http://127.0.0.1:" + port + "/key.xml", e => error = e, true, 0, 0));
+            Assert.IsType<WebException>(error);
+        }
+
+        [Fact]
+        public void SmbiosParserReadsTheSystemStringsOfARawTable()
+        {
+            byte[] bios = { 0, 4, 0, 0, 0, 0 };
+            byte[] system = { 1, 8, 1, 0, 1, 2, 3, 0 };
+            byte[] strings = Encoding.ASCII.GetBytes("Dell Inc.\0OptiPlex 7010\01.0\0\0");
+            string file = Path.Combine(Product.NewTempFolder(), "DMI");
+            File.WriteAllBytes(file, bios.Concat(system).Concat(strings).ToArray());
+
+            SMBIOSManager smbios = SMBIOSManager.LoadFromFile(file);
+            Assert.Equal("Dell Inc.", smbios.T1_Manufacturer());
+            Assert.Equal("OptiPlex 7010", smbios.T1_Product());
+            Assert.Equal("1.0", smbios.T1_Version());
+            Assert.Equal(2, smbios.Structures.Count);
+
+            File.WriteAllBytes(file, system.Concat(Encoding.ASCII.GetBytes("Dell")).ToArray());
+            Assert.ThrowsAny<Exception>(() => SMBIOSManager.LoadFromFile(file));
+        }
+    }
+}

@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using appupdatercommon.utilities;
+using appupdatercore.controllers;
+using appupdatercore.utility;
+
+namespace AppUpdater.Tests
+{
+    /// <summary>
+    /// The built program (bin/ at the repository root), copied to a fresh folder for each install a test makes.
+    /// </summary>
+    public static class Product
+    {
+        private static readonly object SyncRoot = new object();
+        private static string _inProcessFolder;
+
+        public static string RepoRoot
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "AppUpdater.csproj")))
+                {
+                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                }
+                return dir;
+            }
+        }
+
+        public static string NewTempFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appupdater-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>A copy of bin/, the files beside the exe included.</summary>
+        public static string NewInstall()
+        {
+            string target = Path.Combine(NewTempFolder(), "bin");
+            CopyFolder(Path.Combine(RepoRoot, "bin"), target);
+            return target;
+        }
+
+        private static void CopyFolder(string source, string target)
+        {
+            Directory.CreateDirectory(target);
+            foreach (string file in Directory.GetFiles(source))
+            {
+                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+            }
+            foreach (string dir in Directory.GetDirectories(source))
+            {
+                CopyFolder(dir, Path.Combine(target, Path.GetFileName(dir)));
+            }
+        }
+
+        /// <summary>
+        /// Makes this test process the program's host: its settings and customer files from a copy of bin/.
+        /// The program's singletons (settings, strings, logger) live once per process.
+        /// </summary>
+        public static void InitializeInProcess()
+        {
+            lock (SyncRoot)
+            {
+                if (_inProcessFolder != null)
+                {
+                    return;
+                }
+                _inProcessFolder = NewInstall();
+                Environment.CurrentDirectory = _inProcessFolder;
+                CommandLineManager manager = new CommandLineManager();
+                CommandLineHelper.InitCommandLineManager(manager);
+                ApplicationController.Initialize(new appupdater.Settings(), manager);
+            }
+        }
+
+        public class Result
+        {
+            public int ExitCode;
+            public string Output;
+        }
+
+        /// <summary>Runs the program as a user does: mono AppUpdater.exe ARGS from its folder.</summary>
+        public static Result Run(string install, IDictionary<string, string> environment, params string[] args)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "AppUpdater.exe " + Quote(args))
+            {
+                WorkingDirectory = install,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            if (environment != null)
+            {
+                foreach (KeyValuePair<string, string> pair in environment)
+                {
+                    psi.EnvironmentVariables[pair.Key] = pair.Value;
+                }
+            }
+            using (Process process = Process.Start(psi))
+            {
+                string error = null;
+                process.ErrorDataReceived += (sender, e) => error += e.Data;
+                process.BeginErrorReadLine();
+                string output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                    throw new TimeoutException("AppUpdater.exe " + Quote(args) + " did not end");
+                }
+                process.WaitForExit();
+                return new Result { ExitCode = (sbyte)process.ExitCode, Output = output + error };
+            }
+        }
+
+        public static string Quote(string[] args)
+        {
+            List<string> quoted = new List<string>();
+            foreach (string arg in args)
+            {
+                quoted.Add(arg.IndexOfAny(" ;\"".ToCharArray()) >= 0 || arg == "" ? "\"" + arg.Replace("\"", "\\\"") + "\"" : arg);
+            }
+            return string.Join(" ", quoted);
+        }
+    }
+}
