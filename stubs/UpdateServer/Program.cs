@@ -15,7 +15,7 @@ namespace UpdateServer
             "  UpdateServer.exe publish --out DIR --build ID --new-build ID --os \"Windows  x64\" --langs en[,de]\n" +
             "                           --installer FILE [--patch-name setup.exe] [--chunk-size N]\n" +
             "                           [--rule DLL:CLASS:MESSAGE ...] [--billboard LANG:HTMLFILE ...]\n" +
-            "                           [--urgent] [--legacy-key] [--port 8642]\n" +
+            "                           [--urgent] [--legacy-key] [--port 8642] [--launcher FILE]\n" +
             "  UpdateServer.exe serve --root DIR [--port 8642]";
 
         public static int Main(string[] args)
@@ -39,6 +39,7 @@ namespace UpdateServer
                     publisher.Languages = Required(options, "--langs");
                     publisher.Installer = Required(options, "--installer");
                     publisher.PatchName = Optional(options, "--patch-name", "setup.exe");
+                    publisher.Launcher = Optional(options, "--launcher", null);
                     publisher.ChunkSize = int.Parse(Optional(options, "--chunk-size", "65536"));
                     publisher.Port = int.Parse(Optional(options, "--port", "8642"));
                     publisher.Urgent = options.ContainsKey("--urgent");

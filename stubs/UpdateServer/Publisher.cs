@@ -20,6 +20,7 @@ namespace UpdateServer
         public string Languages;
         public string Installer;
         public string PatchName;
+        public string Launcher;
         public int ChunkSize;
         public int Port;
         public bool Urgent;
@@ -54,6 +55,15 @@ namespace UpdateServer
                 Write("billboards/Billboard_Master.xml", BillboardMaster());
             }
             Write("apps/" + Build + "/Application_Update.xml", ApplicationUpdate(rulesUrl, billboardsUrl));
+
+            // The -auluac launcher is no document: a signed copy for whoever runs the product with -auluac.
+            if (Launcher != null)
+            {
+                string signedLauncher = Path.Combine(TempFolder(), Path.GetFileName(Launcher));
+                File.Copy(Launcher, signedLauncher, true);
+                _keys.SignFile(signedLauncher);
+                Write("launcher/" + Path.GetFileName(Launcher), File.ReadAllBytes(signedLauncher));
+            }
 
             Directory.Delete(TempFolder(), true);
             Console.WriteLine("published " + Build + " -> " + NewBuild + " into " + Path.GetFullPath(OutDir));
