@@ -2,7 +2,7 @@
 # Builds the program, the stand-ins and the tests, sets up the stand-in host, and runs the tests under Xvfb.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-for project in AppUpdater.csproj stubs/UpdateServer/UpdateServer.csproj stubs/Rule/Rule.csproj stubs/Payload/Payload.csproj tests/AppUpdater.Tests/AppUpdater.Tests.csproj; do
+for project in AppUpdater.csproj stubs/UpdateServer/UpdateServer.csproj stubs/Rule/SampleRule.csproj stubs/Payload/Payload.csproj tests/AppUpdater.Tests/AppUpdater.Tests.csproj; do
     dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 stubs/windows-host.sh

@@ -417,6 +417,12 @@ namespace appupdatercore.managers
                         }
                     }
 
+                    // Mono's Process.Start reads '\' as a separator where its file names keep it: put a copy where it looks.
+                    if (Path.DirectorySeparatorChar != '\\' && runner.FullName.Contains("\\"))
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(runner.FullName.Replace('\\', '/')));
+                        File.Copy(runner.FullName, runner.FullName.Replace('\\', '/'), true);
+                    }
                     ProcessStartInfo psi = new ProcessStartInfo(runner.FullName);
                     psi.UseShellExecute = false;
 
