@@ -15,7 +15,7 @@ namespace UpdateServer
             "  UpdateServer.exe publish --out DIR --build ID --new-build ID --os \"Windows  x64\" --langs en[,de]\n" +
             "                           --installer FILE [--patch-name setup.exe] [--chunk-size N]\n" +
             "                           [--rule DLL:CLASS:MESSAGE ...] [--billboard LANG:HTMLFILE ...]\n" +
-            "                           [--urgent] [--legacy-key] [--port 8642] [--launcher FILE]\n" +
+            "                           [--urgent] [--legacy-key] [--unsigned] [--port 8642] [--launcher FILE]\n" +
             "  UpdateServer.exe serve --root DIR [--port 8642]";
 
         public static int Main(string[] args)
@@ -44,6 +44,7 @@ namespace UpdateServer
                     publisher.Port = int.Parse(Optional(options, "--port", "8642"));
                     publisher.Urgent = options.ContainsKey("--urgent");
                     publisher.LegacyKey = options.ContainsKey("--legacy-key");
+                    publisher.Unsigned = options.ContainsKey("--unsigned");
                     publisher.Rules = All(options, "--rule");
                     publisher.Billboards = All(options, "--billboard");
                     publisher.Publish();
@@ -81,7 +82,7 @@ namespace UpdateServer
                 {
                     options[name] = new List<string>();
                 }
-                bool isFlag = name == "--urgent" || name == "--legacy-key";
+                bool isFlag = name == "--urgent" || name == "--legacy-key" || name == "--unsigned";
                 if (!isFlag)
                 {
                     if (i + 1 >= args.Length)

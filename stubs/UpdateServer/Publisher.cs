@@ -25,6 +25,7 @@ namespace UpdateServer
         public int Port;
         public bool Urgent;
         public bool LegacyKey;
+        public bool Unsigned;
         public List<string> Rules;
         public List<string> Billboards;
 
@@ -109,7 +110,10 @@ namespace UpdateServer
             // Sign a copy of the installer, then split it into name.000, name.001, ...
             string signedInstaller = Path.Combine(TempFolder(), PatchName);
             File.Copy(Installer, signedInstaller, true);
-            _keys.SignFile(signedInstaller);
+            if (!Unsigned)
+            {
+                _keys.SignFile(signedInstaller);
+            }
             byte[] patch = File.ReadAllBytes(signedInstaller);
 
             string chunksFolder = "apps/" + Build + "/chunks/";
@@ -166,7 +170,10 @@ namespace UpdateServer
                 string dllName = Path.GetFileName(parts[0]);
                 string signedDll = Path.Combine(TempFolder(), dllName);
                 File.Copy(parts[0], signedDll, true);
-                _keys.SignFile(signedDll);
+                if (!Unsigned)
+                {
+                    _keys.SignFile(signedDll);
+                }
 
                 string zipName = "rule" + (i + 1) + ".zip";
                 byte[] zip = Zip(signedDll);

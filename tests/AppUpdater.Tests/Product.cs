@@ -83,8 +83,28 @@ namespace AppUpdater.Tests
             public string Output;
         }
 
-        /// <summary>Runs the program as a user does: mono AppUpdater.exe ARGS from its folder.</summary>
-        public static Result Run(string install, IDictionary<string, string> environment, params string[] args)
+        /// <summary>
+        /// A user's own folders for a run: HOME (the program's AppData downloads and logs), the payload's marker file
+        /// and the Firehose stand-in's stream folder.
+        /// </summary>
+        public static Dictionary<string, string> NewUser()
+        {
+            string home = NewTempFolder();
+            return new Dictionary<string, string>
+            {
+                { "HOME", home },
+                { "PAYLOAD_MARKER", Path.Combine(home, "marker.txt") },
+                { "FIREHOSE_STANDIN_DIR", Path.Combine(home, "firehose") }
+            };
+        }
+
+        public static string Marker(Dictionary<string, string> user)
+        {
+            return File.Exists(user["PAYLOAD_MARKER"]) ? File.ReadAllText(user["PAYLOAD_MARKER"]).Trim() : null;
+        }
+
+        /// <summary>Starts the program as a user does: mono AppUpdater.exe ARGS from its folder.</summary>
+        public static Process Start(string install, IDictionary<string, string> environment, params string[] args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "AppUpdater.exe " + Quote(args))
             {
@@ -93,6 +113,7 @@ namespace AppUpdater.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             if (environment != null)
             {
                 foreach (KeyValuePair<string, string> pair in environment)
@@ -100,7 +121,13 @@ namespace AppUpdater.Tests
                     psi.EnvironmentVariables[pair.Key] = pair.Value;
                 }
             }
-            using (Process process = Process.Start(psi))
+            return Process.Start(psi);
+        }
+
+        /// <summary>Runs the program to its end; the exit code as the program gave it (-13, not 243).</summary>
+        public static Result Run(string install, IDictionary<string, string> environment, params string[] args)
+        {
+            using (Process process = Start(install, environment, args))
             {
                 string error = null;
                 process.ErrorDataReceived += (sender, e) => error += e.Data;
