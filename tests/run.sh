@@ -6,5 +6,6 @@ for project in AppUpdater.csproj stubs/UpdateServer/UpdateServer.csproj stubs/Ru
     dotnet build "$project" -nologo -v q -clp:ErrorsOnly
 done
 stubs/windows-host.sh
+export LD_LIBRARY_PATH="$PWD/bin"  # the native stand-ins, for the tests that host the program in-process
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 xvfb-run -a mono "$runner" tests/AppUpdater.Tests/bin/AppUpdater.Tests.dll -parallel none
