@@ -1,5 +1,5 @@
 // Stand-in for the vendor's update server (PelviMex), which can't be had here. Two verbs:
-//   publish: writes the signed documents of notes/SPEC.md (protected key, master record, application record,
+//   publish: writes the signed documents of the README's "Feed formats" (protected key, master record, application record,
 //            rule and billboard masters), the chunked installer, zips and certificate into a folder;
 //   serve:   serves that folder over HTTP on 127.0.0.1.
 // Its keys (vendor certificate C, document key D) are test keys kept in keys/ beside this file.

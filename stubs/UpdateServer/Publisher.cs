@@ -1,5 +1,5 @@
-// Stand-in for the vendor's update server: the publishing side. Writes every document of notes/SPEC.md,
-// signed as SPEC.md says, with the installer's chunks and the rule and billboard zips, into one folder
+// Stand-in for the vendor's update server: the publishing side. Writes every document of the README's "Feed formats",
+// signed as that section says, with the installer's chunks and the rule and billboard zips, into one folder
 // laid out as the URLs in the documents name it (served by Server from http://127.0.0.1:PORT/).
 using System;
 using System.Collections.Generic;
