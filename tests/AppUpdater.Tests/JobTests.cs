@@ -47,7 +47,7 @@ namespace AppUpdater.Tests
     }
 
     [Collection("jobs")]
-    public class JobTests
+    public partial class JobTests
     {
         private const string Build = MainFeed.Build;
         private readonly MainFeed _main;

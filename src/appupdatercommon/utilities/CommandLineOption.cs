@@ -28,7 +28,7 @@ namespace appupdatercommon.utilities
         public ArgumentRequirements ArgumentRequirement { get; set; }
         public string Argument { get; set; }
 
-        public bool IsNamed(string name)
+        internal bool IsNamed(string name)
         {
             return name == ShortName || name == LongName;
         }

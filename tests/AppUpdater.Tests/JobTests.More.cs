@@ -9,17 +9,8 @@ using Xunit;
 
 namespace AppUpdater.Tests
 {
-    [Collection("jobs")]
-    public class MoreJobTests
+    public partial class JobTests
     {
-        private const string Build = MainFeed.Build;
-        private readonly MainFeed _main;
-
-        public MoreJobTests(MainFeed main)
-        {
-            _main = main;
-        }
-
         /// <summary>
         /// An install whose settings name the feed's host as feed.test: requests to a loopback address never go through a
         /// proxy, so only a name the test proxy resolves to 127.0.0.1 takes them there.
