@@ -418,10 +418,11 @@ namespace appupdatercore.managers
                     }
 
                     // Mono's Process.Start reads '\' as a separator where its file names keep it: put a copy where it looks.
-                    if (Path.DirectorySeparatorChar != '\\' && runner.FullName.Contains("\\"))
+                    string started = runner.FullName.Replace('\\', '/');
+                    if (Path.DirectorySeparatorChar != '\\' && started != runner.FullName)
                     {
-                        Directory.CreateDirectory(Path.GetDirectoryName(runner.FullName.Replace('\\', '/')));
-                        File.Copy(runner.FullName, runner.FullName.Replace('\\', '/'), true);
+                        Directory.CreateDirectory(Path.GetDirectoryName(started));
+                        File.Copy(runner.FullName, started, true);
                     }
                     ProcessStartInfo psi = new ProcessStartInfo(runner.FullName);
                     psi.UseShellExecute = false;

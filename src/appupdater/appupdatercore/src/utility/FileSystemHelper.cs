@@ -177,9 +177,10 @@ namespace appupdatercore.utility
                     foreach (ZipEntry entry in zip)
                     {
                         string extracted = Path.Combine(unzipFolder, entry.FileName);
-                        if (!entry.IsDirectory && extracted != unzipFolder + "\\" + entry.FileName)
+                        string read = unzipFolder + "\\" + entry.FileName;
+                        if (!entry.IsDirectory && extracted != read)
                         {
-                            File.Copy(extracted, unzipFolder + "\\" + entry.FileName, true);
+                            File.Copy(extracted, read, true);
                         }
                     }
                 }
