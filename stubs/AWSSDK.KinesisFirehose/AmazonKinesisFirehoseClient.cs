@@ -16,8 +16,6 @@ namespace Amazon.KinesisFirehose
 
         public AmazonKinesisFirehoseClient(AWSCredentials credentials, RegionEndpoint region)
         {
-            if (credentials == null) throw new ArgumentNullException("credentials");
-            if (region == null) throw new ArgumentNullException("region");
             _folder = Environment.GetEnvironmentVariable("FIREHOSE_STANDIN_DIR");
             if (string.IsNullOrEmpty(_folder))
             {
@@ -27,7 +25,6 @@ namespace Amazon.KinesisFirehose
 
         public void PutRecord(PutRecordRequest request)
         {
-            if (string.IsNullOrEmpty(request.DeliveryStreamName)) throw new ArgumentException("DeliveryStreamName is required");
             byte[] data = request.Record.Data.ToArray();
             lock (SyncRoot)
             {

@@ -40,10 +40,6 @@ namespace SampleRule
                 {
                     data.errorCode = long.Parse(value);
                 }
-                else if (key == "url")
-                {
-                    data.urlFailureResolution = value;
-                }
             }
 
             XmlSerializer serializer = new XmlSerializer(typeof(XmlData));

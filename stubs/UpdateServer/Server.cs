@@ -1,5 +1,5 @@
 // Stand-in for the vendor's update server: the HTTP side. Serves the files of a published folder on
-// 127.0.0.1 only (GET and HEAD, with Content-Length; 404 otherwise) and logs each request line to stdout.
+// 127.0.0.1 only (GET, with Content-Length; 404 otherwise) and logs each request line to stdout.
 using System;
 using System.IO;
 using System.Net;
@@ -41,13 +41,7 @@ namespace UpdateServer
             try
             {
                 string path = FindFile(request.Url.AbsolutePath);
-                bool isGet = request.HttpMethod == "GET";
-                bool isHead = request.HttpMethod == "HEAD";
-                if (!isGet && !isHead)
-                {
-                    status = 405;
-                }
-                else if (path == null)
+                if (path == null)
                 {
                     status = 404;
                 }
@@ -62,10 +56,7 @@ namespace UpdateServer
                     byte[] data = File.ReadAllBytes(path);
                     response.ContentType = path.EndsWith(".xml") ? "text/xml" : "application/octet-stream";
                     response.ContentLength64 = data.Length;
-                    if (isGet)
-                    {
-                        response.OutputStream.Write(data, 0, data.Length);
-                    }
+                    response.OutputStream.Write(data, 0, data.Length);
                 }
             }
             catch (Exception ex)

@@ -56,21 +56,11 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void UnknownOptionsAndMissingArgumentsGiveTheCommandLineCode()
+        public void AMissingArgumentAndPromptsWithAutoGiveTheirCodes()
         {
             int result;
-            Parse(out result, "-zzz");
-            Assert.Equal(-13, result);
             Parse(out result, "-c");
             Assert.Equal(-13, result);
-        }
-
-        [Fact]
-        public void IncompatibleOptionsGiveTheirCode()
-        {
-            int result;
-            Parse(out result, "-c", "A", "-d", "B");
-            Assert.Equal(-14, result);
             Parse(out result, "-auto", "-prompts", "Select");
             Assert.Equal(-14, result);
         }

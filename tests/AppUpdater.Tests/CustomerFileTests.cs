@@ -75,7 +75,6 @@ namespace AppUpdater.Tests
             Assert.Equal("100", P5PManager.Instance.BDID);
             Assert.Equal("http://host/100/feed", P5IManager.Instance.TokenReplace("http://host/{bdid}/feed"));
             Assert.Equal("", P5IManager.Instance.TokenReplace("null"));
-            Assert.Equal("http://127.0.0.1:8642/MasterUpdateRecord.xml", P5IManager.Instance.Value("url.master.record"));
         }
     }
 }

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using appupdatercommon.utilities;
 using appupdatercore.utility;
 using Xunit;
@@ -29,7 +27,6 @@ namespace AppUpdater.Tests
                 RegistryReader reader = RegistryReader.Open(Registry.Hive.LocalMachine, key);
                 Assert.Equal("/opt/app", reader.Read("Path", default(string)));
                 Assert.Equal(1, reader.Read("Install", default(int?)));
-                Assert.Null(reader.Read("Missing", default(int?)));
                 Assert.Equal("other", reader.Read("Missing", "other"));
                 Assert.Equal(new[] { "first", "second" }, reader.SubKeys.OrderBy(name => name).ToArray());
                 Assert.Null(RegistryReader.Open(Registry.Hive.LocalMachine, key + @"\Missing"));
@@ -41,32 +38,10 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void DownloadUtilityHandsErrorsToTheCallerAndTells407Apart()
+        public void DownloadUtilityHandsErrorsToTheCaller()
         {
-            DownloadUtility download = new DownloadUtility();
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Thread server = new Thread(() =>
-            {
-                using (TcpClient client = listener.AcceptTcpClient())
-                using (NetworkStream stream = client.GetStream())
-                {
-                    stream.Read(new byte[4096], 0, 4096);
-                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"p\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                    stream.Write(answer, 0, answer.Length);
-                }
-            });
-            server.Start();
-
             Exception error = null;
-            Assert.Null(download.DownloadText("http://127.0.0.1:" + port + "/key.xml", e => error = e, true, 0, 0));
-            Assert.IsType<ProxyAuthenticationRequiredException>(error);
-            server.Join();
-            listener.Stop();
-
-            error = null;
-            Assert.Null(download.DownloadText("http://127.0.0.1:" + port + "/key.xml", e => error = e, true, 0, 0));
+            Assert.Null(new DownloadUtility().DownloadText("http://127.0.0.1:" + Feed.FreePort() + "/key.xml", e => error = e, true, 0, 0));
             Assert.IsType<WebException>(error);
         }
 

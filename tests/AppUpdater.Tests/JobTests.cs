@@ -226,7 +226,9 @@ namespace AppUpdater.Tests
                 Dictionary<string, string> user = Product.NewUser();
                 Assert.Equal(-47, Product.Run(unsigned.Install(), user, "-r", Build, "-auto", "-silent", "-dmic").ExitCode);
                 Assert.Null(Product.Marker(user));
-                Assert.Equal(3, Product.Run(unsigned.Install("require.patch.certificate.check", "false"), Product.NewUser(), "-c", Build, "-dmic").ExitCode);
+                user = Product.NewUser();
+                Assert.Equal(5, Product.Run(unsigned.Install("require.patch.certificate.check", "false"), user, "-r", Build, "-auto", "-silent", "-dmic").ExitCode);
+                Assert.Equal("/noui", Product.Marker(user));
             }
         }
 

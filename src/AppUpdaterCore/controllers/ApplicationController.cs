@@ -1089,7 +1089,10 @@ namespace appupdatercore.controllers
         private static bool IsGreaterThanXPSp3()
         {
             //OS is XPSP3 or later?
-            if (Environment.OSVersion.Platform == PlatformID.Unix) return true; // the stand-in host: Mono on Linux
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return true; // the stand-in host: Mono on Linux
+            }
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             {
                 return false;

@@ -126,7 +126,6 @@ namespace appupdatercore.models
             request.ReadSettings();
             request.Function = PrimaryFunction.None;
             request.ExecuteRules = true;
-            request.MultipleInstanceCheck = true;
             return request;
         }
 

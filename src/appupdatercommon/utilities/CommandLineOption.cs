@@ -15,14 +15,12 @@ namespace appupdatercommon.utilities
         {
             ShortName = shortName;
             LongName = longName;
-            Description = description;
             IncompatibleOptions = new List<string>();
             ArgumentRequirement = ArgumentRequirements.None;
         }
 
         public string ShortName { get; private set; }
         public string LongName { get; private set; }
-        public string Description { get; private set; }
         public bool ShowInHelp { get; set; }
         public List<string> IncompatibleOptions { get; set; }
         public ArgumentRequirements ArgumentRequirement { get; set; }

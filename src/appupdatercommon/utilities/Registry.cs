@@ -4,25 +4,12 @@ namespace appupdatercommon.utilities
     {
         public enum Hive
         {
-            LocalMachine,
-            CurrentUser,
-            ClassesRoot,
-            Users
+            LocalMachine
         }
 
         internal static Microsoft.Win32.RegistryKey Root(Hive hive)
         {
-            switch (hive)
-            {
-                case Hive.CurrentUser:
-                    return Microsoft.Win32.Registry.CurrentUser;
-                case Hive.ClassesRoot:
-                    return Microsoft.Win32.Registry.ClassesRoot;
-                case Hive.Users:
-                    return Microsoft.Win32.Registry.Users;
-                default:
-                    return Microsoft.Win32.Registry.LocalMachine;
-            }
+            return Microsoft.Win32.Registry.LocalMachine;
         }
     }
 }
