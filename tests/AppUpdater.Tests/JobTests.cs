@@ -138,12 +138,21 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J4_WithoutAnOptionTheRegistrysApplicationsAreUpdated()
+        public void J4_WithoutAnOptionTheRegistrysApplicationsThatHaveAnUpdateAreUpdated()
         {
+            // two applications, each run against a feed for only one of them: whichever the registry lists first,
+            // one run has the build without an update first
             InstalledApplication(Build, "MelvaTo");
+            InstalledApplication("1.0.150.00", "MelvaTo Studio");
             Dictionary<string, string> user = Product.NewUser();
             Assert.Equal(5, Product.Run(_main.Feed.Install(), user, "-auto", "-service", "-dmic").ExitCode);
             Assert.Equal("", Product.Marker(user));
+            using (Feed studio = Feed.Publish("1.0.150.00", "1.0.250.00"))
+            {
+                user = Product.NewUser();
+                Assert.Equal(5, Product.Run(studio.Install(), user, "-auto", "-silent", "-dmic").ExitCode);
+                Assert.Equal("/noui", Product.Marker(user));
+            }
         }
 
         [Fact]
@@ -199,6 +208,15 @@ namespace AppUpdater.Tests
                 Assert.False(window.HasExited);
                 window.Kill();
             }
+        }
+
+        [Fact]
+        public void J15_APluginInstallWhoseSmbiosReadThrowsEndsTheRun()
+        {
+            // WMI is absent under Mono: the install worker throws, and the run exits as UpdateAction(Exit) gives (6)
+            Dictionary<string, string> user = Product.NewUser();
+            Assert.Equal(6, Product.Run(_main.Feed.Install(), user, "-r", Build, "-auto", "-silent", "-plugin", "-dmic").ExitCode);
+            Assert.Contains("InstallUpdatesApplicationWorker) exception: System.NotImplementedException", Log(user));
         }
 
         [Fact]

@@ -129,17 +129,17 @@ namespace AppUpdater.Tests
         {
             using (Process process = Start(install, environment, args))
             {
-                string error = null;
-                process.ErrorDataReceived += (sender, e) => error += e.Data;
+                process.OutputDataReceived += (sender, e) => { };
+                process.ErrorDataReceived += (sender, e) => { };
+                process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                string output = process.StandardOutput.ReadToEnd();
                 if (!process.WaitForExit(120000))
                 {
                     process.Kill();
                     throw new TimeoutException("AppUpdater.exe " + Quote(args) + " did not end");
                 }
                 process.WaitForExit();
-                return new Result { ExitCode = (sbyte)process.ExitCode, Output = output + error };
+                return new Result { ExitCode = (sbyte)process.ExitCode };
             }
         }
 

@@ -138,7 +138,7 @@ namespace appupdatercore.applicationworkers
 
         private void InternalCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            _result = e.Result as ApplicationWorkerResult;
+            _result = e.Cancelled || e.Error != null ? null : e.Result as ApplicationWorkerResult;
             if (null != this._runWorkerCompleted)
             {
                 this._runWorkerCompleted(this, e);

@@ -746,7 +746,7 @@ namespace appupdatercore.controllers
 
         void ApplicationWorkerFinishAsync( object sender, RunWorkerCompletedEventArgs e )
         {
-            this._applicationWorkerResult = e.Result as ApplicationWorkerResult;
+            this._applicationWorkerResult = e.Cancelled || e.Error != null ? null : e.Result as ApplicationWorkerResult;
             if (e.Cancelled)
             {
                 return;

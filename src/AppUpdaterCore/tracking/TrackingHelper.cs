@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using appupdatercore.Tracking.Models;
 using appupdatercore.controllers;
 
@@ -35,7 +36,7 @@ namespace appupdatercore.Tracking
         {
             int bdid = 0;
 
-            var buildId = ApplicationController.Instance.ExecutionRequest.Builds[0].ID;
+            var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).ID;
             if (!string.IsNullOrEmpty(buildId))
             {
                 var tmp = buildId.Split('.');
@@ -52,7 +53,7 @@ namespace appupdatercore.Tracking
         {
             int rev = 0;
 
-            var buildId = ApplicationController.Instance.ExecutionRequest.Builds[0].ID;
+            var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).ID;
             if (!string.IsNullOrEmpty(buildId))
             {
                 var tmp = buildId.Split('.');
@@ -69,7 +70,7 @@ namespace appupdatercore.Tracking
         {
             int bdid = 0;
 
-            var buildId = ApplicationController.Instance.ExecutionRequest.Builds[0].UpdateRecord.UpdateTo;
+            var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).UpdateRecord.UpdateTo;
             if (!string.IsNullOrEmpty(buildId))
             {
                 var tmp = buildId.Split('.');
@@ -86,7 +87,7 @@ namespace appupdatercore.Tracking
         {
             int rev = 0;
 
-            var buildId = ApplicationController.Instance.ExecutionRequest.Builds[0].UpdateRecord.UpdateTo;
+            var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).UpdateRecord.UpdateTo;
             if (!string.IsNullOrEmpty(buildId))
             {
                 var tmp = buildId.Split('.');
