@@ -7,7 +7,7 @@
 typedef struct
 {
     void *hIcon;
-    void *iIcon;
+    int32_t iIcon;
     uint32_t dwAttributes;
 } SHFILEINFO_HEAD;
 

@@ -53,6 +53,11 @@ namespace AppUpdater.Tests
             Assert.Equal("My App", manager.GetGivenOptionFromString("n").Argument);
             Assert.Equal("/opt/app", manager.GetGivenOptionFromString("p").Argument);
             Assert.True(manager.HasGivenOption("s"));
+
+            // the same form split at its spaces by the shell
+            manager = Parse(out result, "r-auto;1.0.100.00;My", "App;/opt/my", "app;true");
+            Assert.Equal("My App", manager.GetGivenOptionFromString("n").Argument);
+            Assert.Equal("/opt/my app", manager.GetGivenOptionFromString("p").Argument);
         }
 
         [Fact]

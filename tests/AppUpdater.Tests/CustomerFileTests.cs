@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using appupdatercore.utility;
 using Xunit;
 
@@ -75,6 +77,48 @@ namespace AppUpdater.Tests
             Assert.Equal("100", P5PManager.Instance.BDID);
             Assert.Equal("http://host/100/feed", P5IManager.Instance.TokenReplace("http://host/{bdid}/feed"));
             Assert.Equal("", P5IManager.Instance.TokenReplace("null"));
+            Assert.Equal("MelvaTo Updater for MelvaTo", P5PManager.Instance.Value("test.title.app"));
+        }
+
+        [Fact]
+        public void TheOptimalLanguageIsLookedUpForTheUserInterfaceCulture()
+        {
+            string original = File.ReadAllText("langid.txt");
+            CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                File.WriteAllText("langid.txt", "0x0409 = en # English\n\nno mapping\n0x0407 = de\n");
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-DE");
+                Assert.Equal("de", CustomerFileSupport.GetLanguage("optimal", true));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+                File.WriteAllText("langid.txt", original);
+            }
+        }
+
+        [Fact]
+        public void OutsideItsRelativeLayoutTheApplicationIsFoundThroughTheRegistry()
+        {
+            const string relativeOverrides = @"..\..\bin\appupdater.ovr";
+            const string key = @"SOFTWARE\PelviMex\MelvaTo";
+            using (Microsoft.Win32.RegistryKey written = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key))
+            {
+                written.SetValue("ProgRoot", "/opt/melvato/");
+                written.SetValue("ProgExe", "melvato.exe");
+            }
+            File.Move(relativeOverrides, "moved.ovr");
+            try
+            {
+                Assert.Equal("/opt/melvato/", CustomerFileSupport.GetApplicationPath());
+                Assert.Equal("/opt/melvato/melvato.exe", InstallInfoRegistryKeyFinder.GetIconExtractionPath("1.0.100.00"));
+            }
+            finally
+            {
+                File.Move("moved.ovr", relativeOverrides);
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(key, false);
+            }
         }
     }
 }

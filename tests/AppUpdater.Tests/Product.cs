@@ -71,6 +71,10 @@ namespace AppUpdater.Tests
                 }
                 _inProcessFolder = NewInstall();
                 Environment.CurrentDirectory = _inProcessFolder;
+                // a string that names {appName} beside a string that names it again
+                string strings = File.ReadAllText("strings_appupdater.xml").Replace("<module cust=\"default\" var=\"default\" lang=\"en\">",
+                    "<module cust=\"default\" var=\"default\" lang=\"en\"><string><substring name=\"test.title.app\">{literal.title} for {appName}</substring></string>");
+                File.WriteAllText("strings_appupdater.xml", strings);
                 CommandLineManager manager = new CommandLineManager();
                 CommandLineHelper.InitCommandLineManager(manager);
                 ApplicationController.Initialize(new appupdater.Settings(), manager);

@@ -5,9 +5,9 @@ using Microsoft.Win32;
 namespace appupdatercommon.utilities
 {
     /// <summary>
-    /// Reads the values and subkeys of one registry key.
+    /// Reads the values and subkeys of one registry key; Dispose closes the key.
     /// </summary>
-    public class RegistryReader
+    public class RegistryReader : IDisposable
     {
         private readonly RegistryKey _key;
 
@@ -44,6 +44,11 @@ namespace appupdatercommon.utilities
         public IEnumerable<string> SubKeys
         {
             get { return _key.GetSubKeyNames(); }
+        }
+
+        public void Dispose()
+        {
+            _key.Close();
         }
     }
 }

@@ -24,10 +24,10 @@ namespace appupdatercore.utility
                     string str1 = str.ToLowerInvariant().Trim();
                     string[] result1 = str1.Split(s, 2);
                     string lcid1 = result1[0].Trim();
-                    string lang1 = result1[1].Trim();
+                    string lang1 = result1.Length > 1 ? result1[1].Trim() : "";
                     if (lcid1.ToLowerInvariant() == lcid.ToLowerInvariant())
                     {
-                        lang = lang1.Substring(0, lang1.IndexOf('#')).Trim();
+                        lang = (lang1.IndexOf('#') < 0 ? lang1 : lang1.Substring(0, lang1.IndexOf('#'))).Trim();
                         break;
                     }
                     str = reader.ReadLine();

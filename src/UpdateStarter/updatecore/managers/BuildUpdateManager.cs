@@ -521,6 +521,10 @@ namespace appupdatercore.managers
                         Logger.Instance.Error("Launching the installer has thrown an exeception: " + ex);
                         success = false;
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
 
                 }
                 finally

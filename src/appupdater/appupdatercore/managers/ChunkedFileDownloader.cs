@@ -158,13 +158,15 @@ namespace appupdatercore.managers
         {
             try
             {
+                // Checked before the file is opened, which would follow a link
+                var existing = new FileInfo(_filename);
+                if (existing.Exists && FileSystemHelper.IsSymLink(existing))
+                {
+                    Logger.Instance.Error("ChunkedFileDownloader is refusing to download into the file(" + (_filename??"<null>") + ") since it contains a reparse point (probable symlink)");
+                    return false;
+                }
                 using (var file = new FileStream(_filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
                 {
-                    if (FileSystemHelper.IsSymLink(new FileInfo(_filename)))
-                    {
-                        Logger.Instance.Error("ChunkedFileDownloader is refusing to download into the file(" + (_filename??"<null>") + ") since it contains a reparse point (probable symlink)");
-                        return false;
-                    }
                     file.SetLength(_updateRecord.FileSize);
 
                     // Find all chunks that need re-downloading
@@ -193,7 +195,7 @@ namespace appupdatercore.managers
                     {
                         if (!_updateRecord.Chunks[chunk.Index].Valid)
                         {
-                            if (requested.Count > MAX_CONCURRENT_DOWNLOADS)
+                            if (requested.Count >= MAX_CONCURRENT_DOWNLOADS)
                             {
                                 int iWaitHandle = WaitHandle.WaitAny(GetWaitHandleArray(requested));
                                 if (iWaitHandle >= 128) iWaitHandle -= 128;
@@ -207,6 +209,10 @@ namespace appupdatercore.managers
                     if (waitHandles != null && waitHandles.Length > 0)
                     {
                         WaitHandle.WaitAll(waitHandles);
+                    }
+                    foreach (var chunk in _allChunks)
+                    {
+                        chunk.Event.Close();
                     }
 
                     // Check if all chunks are valid
@@ -271,7 +277,9 @@ namespace appupdatercore.managers
                         }
 
                         int count;
-                        while ((count = response_stream.Read(buffer, 0, buffer.Length)) > 0)
+                        // Never past the chunk's end, where the next chunk's data stands
+                        long size = _updateRecord.Chunks[chunk.Index].Size;
+                        while ((count = response_stream.Read(buffer, 0, (int)Math.Min(buffer.Length, size - chunk.Downloaded))) > 0)
                         {
                             lock (_fileLock)
                             {

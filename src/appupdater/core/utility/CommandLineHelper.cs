@@ -49,7 +49,7 @@ namespace appupdatercore.utility
             string text = "";
             foreach (string value in args)
             {
-                text += value;
+                text += (text.Length > 0 ? " " : "") + value;
             }
             string[] array = text.Split(';');
             foreach (string value2 in array[0].Split('-'))

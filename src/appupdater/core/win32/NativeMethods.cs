@@ -92,6 +92,9 @@ namespace appupdatercore.Win32
 
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr hWnd, Int32 nCmdShow);
+
+        [DllImport("user32.dll")]
+        public static extern bool DestroyIcon(IntPtr hIcon);
         
         [DllImport("user32.dll")]
         public static extern IntPtr GetDC(IntPtr ptr);
@@ -108,7 +111,7 @@ namespace appupdatercore.Win32
         out IntPtr phkResult);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, EntryPoint = "RegGetValue", SetLastError = true)]
-        public static extern long RegGetValue(
+        public static extern int RegGetValue(
             IntPtr hkey,
             string lpSubKey,
             string lpValue,
@@ -166,7 +169,10 @@ namespace appupdatercore.Win32
             NativeMethods.SHGetFileInfo(fileExeName, 0, ref shinfo, (uint)System.Runtime.InteropServices.Marshal.SizeOf(shinfo),
            NativeMethods.SHGFI_ICON | (smallIcon ? NativeMethods.SHGFI_SMALLICON : NativeMethods.SHGFI_LARGEICON));
 
-            return Icon.FromHandle(shinfo.hIcon);
+            // The shell's icon handle is ours to destroy once the icon is copied
+            Icon icon = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+            DestroyIcon(shinfo.hIcon);
+            return icon;
         }
 
         public static void BringWindowToFront(System.IntPtr handle)
@@ -180,6 +186,7 @@ namespace appupdatercore.Win32
             Registry.Hive hive = Registry.Hive.LocalMachine;
             RegistryReader baseReader = RegistryReader.Open(hive, keyName);
             var s = baseReader?.Read(keyValue, default(string));
+            baseReader?.Dispose();
             return s;
         }
 
@@ -188,6 +195,7 @@ namespace appupdatercore.Win32
             Registry.Hive hive = Registry.Hive.LocalMachine;
             RegistryReader baseReader = RegistryReader.Open(hive, keyName);
             var s = baseReader?.Read(keyValue, default(int?));
+            baseReader?.Dispose();
             return s;
         }
 
@@ -199,6 +207,7 @@ namespace appupdatercore.Win32
             if(baseReader != null)
             {
                 list.AddRange(baseReader.SubKeys);
+                baseReader.Dispose();
             }
             
             return list;

@@ -118,7 +118,9 @@ public readonly string BDID;
             // Check for infinite recursion
             if (keysUsed.ContainsKey(key)) throw new System.Exception("String key infinite recursion");
             keysUsed.Add(key, key);
-            return source.Replace(key, value);
+            source = source.Replace(key, value);
+            keysUsed.Remove(key);
+            return source;
         }
 
         /// <summary>
@@ -132,7 +134,9 @@ public readonly string BDID;
             // Check for infinite recursion
             if (keysUsed.ContainsKey(key)) throw new System.Exception("String key infinite recursion");
             keysUsed.Add(key, key);
-            return source.Replace(key, Value(keysUsed, valueKey));
+            source = source.Replace(key, Value(keysUsed, valueKey));
+            keysUsed.Remove(key);
+            return source;
         }
     }
 }

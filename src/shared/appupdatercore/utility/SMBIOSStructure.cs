@@ -37,9 +37,9 @@ namespace appupdatercore.utility
 
             s.Type = raw[i++];
             s.Length = raw[i++];
-            if (s.Length < 4 || s.Length > raw.Length - i - 1)
+            if (s.Length < 4 || s.Length > raw.Length - i)
             {
-                if (i >= raw.Length) throw new Exception("Header was malformed");
+                throw new Exception("Header was malformed");
             }
             s.Content = new byte[s.Length];
             Array.Copy(raw, iStart, s.Content, 0, s.Length);

@@ -50,7 +50,7 @@ namespace appupdatercore.utility
         /// <returns></returns>
         private static string _UseRelativePath()
         {
-            return @"..\..\bin\";
+            return File.Exists(@"..\..\bin\" + ApplicationController.Instance.Settings.OverrideFileName) ? @"..\..\bin\" : null;
         }
 
         #endregion
@@ -66,7 +66,7 @@ namespace appupdatercore.utility
         public static string GetApplicationVersionFromOverridesFile(string filePath)
         {
             // Try first to read from the rules file.
-            string version = _UseRelativePathApplicationVersion();
+            string version = _UseRelativePathApplicationVersion(filePath);
             
             // If that fails, we'll go to the Registry.
             if (string.IsNullOrEmpty(version))
@@ -93,9 +93,9 @@ namespace appupdatercore.utility
         /// Reads the version from the rules file.
         /// </summary>
         /// <returns></returns>
-        private static string _UseRelativePathApplicationVersion()
+        private static string _UseRelativePathApplicationVersion(string filePath)
         {
-            string path = _UseRelativePath() + ApplicationController.Instance.Settings.OverrideFileName;
+            string path = _UseRelativePath() + filePath;
 
             string version = "";
 

@@ -26,7 +26,11 @@ namespace appupdatercore.utility
 
                 foreach (DirectoryInfo di in d.GetDirectories())
                 {
-                    DeleteFolder(di.FullName);
+                    // A linked folder is removed with this one, never followed.
+                    if (!IsSymLink(di))
+                    {
+                        DeleteFolder(di.FullName);
+                    }
                 }
 
                 Directory.Delete(path, true);
@@ -171,6 +175,14 @@ namespace appupdatercore.utility
             {
                 using (var zip = ZipFile.Read(zipFilename))
                 {
+                    // Every entry stays inside the unzip folder.
+                    foreach (ZipEntry entry in zip)
+                    {
+                        if (Path.IsPathRooted(entry.FileName) || Array.IndexOf(entry.FileName.Split('/', '\\'), "..") >= 0)
+                        {
+                            throw new IOException("Zip entry outside the unzip folder: " + entry.FileName);
+                        }
+                    }
                     zip.ExtractAll(unzipFolder, ExtractExistingFileAction.OverwriteSilently);
 
                     // Callers read an entry back as unzipFolder\name; where that is another file than the one extracted (Mono), copy it there.
@@ -178,7 +190,7 @@ namespace appupdatercore.utility
                     {
                         string extracted = Path.Combine(unzipFolder, entry.FileName);
                         string read = unzipFolder + "\\" + entry.FileName;
-                        if (!entry.IsDirectory && extracted != read)
+                        if (!entry.IsDirectory && Path.GetFullPath(extracted) != Path.GetFullPath(read))
                         {
                             File.Copy(extracted, read, true);
                         }

@@ -54,7 +54,7 @@ namespace appupdatercore.utility
 
             if (!string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b))
             {
-                return path;
+                return System.IO.Path.Combine(a, b);
             }
 
             return "";

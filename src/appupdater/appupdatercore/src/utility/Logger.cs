@@ -32,7 +32,7 @@ namespace appupdatercore.utility
                 
             Directory.CreateDirectory(logFolder);
             
-            string logFile = string.Format("{0}appupdater.{1}.log", logFolder, DateTime.Now.ToString("yyyy-MM-dd hh-mm-ss-ffff"));
+            string logFile = string.Format("{0}appupdater.{1}.log", logFolder, DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss-ffff"));
             file = new FileStream(logFile, FileMode.Append, FileAccess.Write);
 
             Log(ErrorLevel.INFO, "***************************** AppUpdater logging configured for PID " + Process.GetCurrentProcess().Id);
@@ -110,7 +110,7 @@ namespace appupdatercore.utility
 
             try
             {
-                string outMessage = string.Format("({0})({1}) {2} - {3} -- {4}\r\n", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"), System.Threading.Thread.CurrentThread.Name, logName, msgLevel, message);
+                string outMessage = string.Format("({0})({1}) {2} - {3} -- {4}\r\n", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), System.Threading.Thread.CurrentThread.Name, logName, msgLevel, message);
                 byte[] buffer = utf8.GetBytes(outMessage);
                 
                 lock (this)

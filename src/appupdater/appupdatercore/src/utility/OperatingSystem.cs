@@ -53,7 +53,7 @@ namespace appupdatercore.utility
                     var majorVersionKey = string.Format("MajorVersion_{0}_{1}",
                                                         Environment.OSVersion.Version.Major,
                                                         Environment.OSVersion.Version.Minor);
-                    MajorVersion = lookup[majorVersionKey] ?? "";
+                    MajorVersion = lookup.ContainsKey(majorVersionKey) ? lookup[majorVersionKey] : "";
                 }
 
                 if (UIntPtr.Size == 4)

@@ -27,10 +27,10 @@ namespace appupdatercore.utility.encryption
                 string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 appDataPath = Path.Combine(appDataPath, "MelvaTo");
                 BuildIdentifier[] builds = ApplicationController.Instance.ExecutionRequest.Builds;
-                if(null != builds)
+                if(null != builds && builds.Length > 0)
                 { // Not expecting this to ever be null but in case it is, fail properly
                     string buildHint = builds[0].ExtractHintFromID();
-                    filename = Path.Combine(Path.Combine(Path.Combine(Path.Combine(appDataPath, buildHint), @"cache"),
+                    if(null != buildHint) filename = Path.Combine(Path.Combine(Path.Combine(Path.Combine(appDataPath, buildHint), @"cache"),
                                       KeyBackupCacheDir), KeyBackupCacheFile);
                 }
                 if(null == filename) return; //Missing builds list? Unparseable build with no hint?

@@ -5,7 +5,7 @@ namespace appupdatercore.Win32
     public struct SHFILEINFO
     {
         internal IntPtr hIcon;
-        internal IntPtr iIcon;
+        internal int iIcon;
         public uint dwAttributes;
         [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 260)]
         public string szDisplayName;
