@@ -46,6 +46,32 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
+        public void AZipSentWithoutItsLengthIsReadToTheEnd()
+        {
+            Product.InitializeInProcess();
+            string url = "http://127.0.0.1:" + Feed.FreePort() + "/";
+            byte[] zip = Encoding.ASCII.GetBytes("PK\x05\x06 an empty archive");
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            listener.BeginGetContext(request =>
+            {
+                HttpListenerResponse response = listener.EndGetContext(request).Response;
+                response.SendChunked = true;
+                response.OutputStream.Write(zip, 0, zip.Length);
+                response.Close();
+            }, null);
+            try
+            {
+                Assert.Equal(zip, appupdatercore.controllers.ApplicationController.DownloadZipfile(url + "rule.zip"));
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
         public void SmbiosParserReadsTheSystemStringsOfARawTable()
         {
             byte[] bios = { 0, 4, 0, 0, 0, 0 };

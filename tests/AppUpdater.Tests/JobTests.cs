@@ -166,6 +166,14 @@ namespace AppUpdater.Tests
             Dictionary<string, string> user = Product.NewUser();
             Assert.Equal(5, Product.Run(_main.Feed.Install(), user, "-x", "-auto", "-silent", "-dmic").ExitCode);
             Assert.Equal("/noui", Product.Marker(user));
+
+            // an urgent update is installed too
+            using (Feed urgent = Feed.Publish(Build, "1.0.200.00", "--urgent"))
+            {
+                user = Product.NewUser();
+                Assert.Equal(5, Product.Run(urgent.Install(), user, "-x", "-auto", "-silent", "-dmic").ExitCode);
+                Assert.Equal("/noui", Product.Marker(user));
+            }
         }
 
         [Fact]

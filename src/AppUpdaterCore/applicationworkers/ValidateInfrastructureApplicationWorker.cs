@@ -151,7 +151,7 @@ namespace appupdatercore.applicationworkers
                         for (int i = 0; i < record.Chunks.Length; i++)
                         {
                             FileChunk chunk = record.Chunks[i];
-                            XmlNode chunkNode = tos.AppendChild(doc.CreateElement("chunk"));
+                            XmlNode chunkNode = toNode.AppendChild(doc.CreateElement("chunk"));
                             if (null != chunkNode.Attributes)
                             {
                                 chunkNode.Attributes.Append(doc.CreateAttribute("url")).Value = record.GetChunkUrl(i);

@@ -49,8 +49,8 @@ namespace appupdatercore.common
             double dob = System.Convert.ToDouble(p);
             double dmb = dob / 1000000;
 
-            string sret = string.Format("{0:F1} ", dmb);
-            if (dmb > 0)
+            string sret = string.Format("{0:F1} ", dmb >= 1 ? dmb : dob / 1000);
+            if (dmb >= 1)
                 sret += mb;
             else
                 sret += kb;

@@ -158,7 +158,7 @@ namespace appupdatercore.controllers
                     break;
                 case ExecutionRequest.PrimaryFunction.CrashSoUpdate:          // -crashsoupdate
                     ApplicationWorkerResult csuaw = ExecuteCheckForUpdates();
-                    if (csuaw.ExitCode == MeldanixExitCode.UpdateFound)
+                    if (csuaw.ExitCode == MeldanixExitCode.UpdateFound || csuaw.ExitCode == MeldanixExitCode.UrgentUpdateFound)
                     {
                         RunUIObeyingPrompts( RunType.Check );
                     }
@@ -871,6 +871,13 @@ namespace appupdatercore.controllers
                     {
                         Logger.Instance.Error( "Stream was null" );
                         return null;
+                    }
+                    if (response.ContentLength < 0)
+                    {
+                        // No length given: the body runs to the end of the stream
+                        MemoryStream memory = new MemoryStream();
+                        responseStream.CopyTo( memory );
+                        return memory.ToArray();
                     }
                     using (BinaryReader reader = new BinaryReader( responseStream ))
                     {

@@ -37,6 +37,7 @@ namespace appupdatercore.controllers
             this._backgroundWorker.WorkerSupportsCancellation = true;
             this._backgroundWorker.WorkerReportsProgress = false;
             this._backgroundWorker.DoWork += new DoWorkEventHandler(LoadBillboardsAsync_DoWork);
+            this._backgroundWorker.RunWorkerCompleted += (sender, e) => { if (e.Error != null) Logger.Instance.Error("BillboardLoader failed: " + e.Error); };
         }
         #endregion
 
@@ -90,6 +91,12 @@ namespace appupdatercore.controllers
 
                 foreach (XmlNode entry in billboards)
                 {
+                    if (((BackgroundWorker)sender).CancellationPending)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
+
                     Billboard billboard = Billboard.CreateFromXml(build, entry, namespaceManager);
 
                     // Only download billboards matching the current language

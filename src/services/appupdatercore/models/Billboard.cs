@@ -55,7 +55,7 @@ namespace appupdatercore.models
             BuildIdentifier build, XmlNode node, XmlNamespaceManager ns)
         {
             Billboard billboard = new Billboard(build);
-            billboard.Signature = node.Attributes != null ? node.Attributes["hash"].Value : "";
+            billboard.Signature = node.Attributes?["hash"]?.Value ?? "";
             billboard.Language = XmlUtility.GetXmlChildNodeText(node, "lang", ns);
             billboard.ZipFilename = XmlUtility.GetXmlChildNodeText(node, "zipfile_name", ns);
             billboard.ZipUrl = XmlUtility.GetXmlChildNodeText(node, "url", ns) +

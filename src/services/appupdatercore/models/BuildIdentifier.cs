@@ -121,6 +121,7 @@ namespace appupdatercore.models
                 if (icon != null)
                 {
                     ApplicationIcon = icon.ToBitmap();
+                    icon.Dispose();
                 }
             }
 
@@ -128,6 +129,7 @@ namespace appupdatercore.models
             {
                 System.Drawing.Icon icon = NativeMethods.ExtractIcon(Application.ExecutablePath, true);
                 ApplicationIcon = icon.ToBitmap();
+                icon.Dispose();
             }
         }
 

@@ -109,7 +109,7 @@ namespace appupdatercore.models
         {
             var info = new BuildUpdateRecord();
      
-            info.Signature = node.Attributes != null ? node.Attributes["hash"].Value : "";
+            info.Signature = node.Attributes?["hash"]?.Value ?? "";
             info.CurrentVersion = XmlUtility.GetXmlChildNodeText(node, "cur_version", ns);
             info.UpdateTo = XmlUtility.GetXmlChildNodeText(node, "update_to", ns);
             info.OperatingSystem = XmlUtility.GetXmlChildNodeText(node, "OS", ns);
@@ -127,7 +127,7 @@ namespace appupdatercore.models
             // calculate these outside as they use info.PatchFilename
             int fileExtensionLength = XmlUtility.GetXmlChildNodeInt32(node, "file_chunk/file_suffix_length", ns, 0);
             info.PatchFilenameWithoutExtension = (info.PatchFilename.Length > fileExtensionLength)
-                ? info.PatchFilename.Substring(0, info.PatchFilename.Length - fileExtensionLength - 1)
+                ? info.PatchFilename.Substring(0, info.PatchFilename.Length - fileExtensionLength).TrimEnd('.')
                 : info.PatchFilename;
             info.ChunkSize = XmlUtility.GetXmlChildNodeInt32(node, "file_chunk/chunk_size_in_bytes", ns, 0);
 
@@ -161,7 +161,7 @@ namespace appupdatercore.models
                 var chunkNode = node.SelectSingleNode(chunkNodePath, ns);
 
                 info.Chunks[chunkIndex]= FileChunk.Create(
-                                chunkNode != null && chunkNode.Attributes != null ? chunkNode.Attributes["hash"].Value : "",
+                                chunkNode?.Attributes?["hash"]?.Value ?? "",
                              XmlUtility.GetXmlAttributeInt64(chunkNode,"chunk_size_in_bytes",0)
                             );
             }

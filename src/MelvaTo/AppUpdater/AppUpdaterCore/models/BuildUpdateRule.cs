@@ -169,7 +169,7 @@ namespace appupdatercore.models
 
             var ruleInfo = new BuildUpdateRule(build);      
             
-            ruleInfo.Signature = node.Attributes != null ? node.Attributes["hash"].Value : "";
+            ruleInfo.Signature = node.Attributes?["hash"]?.Value ?? "";
             ruleInfo.DllName = XmlUtility.GetXmlChildNodeText(node, "dll_name", ns);
             ruleInfo.ClassName = XmlUtility.GetXmlChildNodeText(node, "class_name", ns);
             ruleInfo.StringsFilename = XmlUtility.GetXmlChildNodeText(node, "strings_file_name", ns);

@@ -74,6 +74,7 @@ namespace appupdatercore.applicationworkers
                 ApplicationController.Instance.SetShouldRunAgainIfInstructed(false);
                 e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.UpdateNotFound,
                     P5PManager.Instance.Value("no.update.found"));
+                return;
             }
 
             ApplicationController.Instance.SetShouldRunAgainIfInstructed(false);
