@@ -27,7 +27,7 @@ namespace appupdatercore.utility
                     string lang1 = result1.Length > 1 ? result1[1].Trim() : "";
                     if (lcid1.ToLowerInvariant() == lcid.ToLowerInvariant())
                     {
-                        lang = (lang1.IndexOf('#') < 0 ? lang1 : lang1.Substring(0, lang1.IndexOf('#'))).Trim();
+                        lang = lang1.Split('#')[0].Trim();
                         break;
                     }
                     str = reader.ReadLine();

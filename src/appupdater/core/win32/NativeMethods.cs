@@ -170,7 +170,11 @@ namespace appupdatercore.Win32
            NativeMethods.SHGFI_ICON | (smallIcon ? NativeMethods.SHGFI_SMALLICON : NativeMethods.SHGFI_LARGEICON));
 
             // The shell's icon handle is ours to destroy once the icon is copied
-            Icon icon = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+            Icon icon;
+            using (Icon shellIcon = Icon.FromHandle(shinfo.hIcon))
+            {
+                icon = (Icon)shellIcon.Clone();
+            }
             DestroyIcon(shinfo.hIcon);
             return icon;
         }
