@@ -40,7 +40,7 @@ namespace appupdater
 
         public MainForm()
         {
-            Text = P5PManager.Instance.Value("title");
+            Text = StringsManager.Instance.Value("title");
             ClientSize = new Size(480, 280);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -64,20 +64,20 @@ namespace appupdater
             _billboard.ScrollBars = ScrollBars.Vertical;
             _billboard.TabStop = false;
             _userLabel.Bounds = new Rectangle(12, 65, 110, 20);
-            _userLabel.Text = P5PManager.Instance.Value("label.username");
+            _userLabel.Text = StringsManager.Instance.Value("label.username");
             _user.Bounds = new Rectangle(128, 62, 240, 20);
             _passwordLabel.Bounds = new Rectangle(12, 95, 110, 20);
-            _passwordLabel.Text = P5PManager.Instance.Value("label.password");
+            _passwordLabel.Text = StringsManager.Instance.Value("label.password");
             _password.Bounds = new Rectangle(128, 92, 240, 20);
             _password.UseSystemPasswordChar = true;
             _windowsUpdate.Bounds = new Rectangle(12, 200, 456, 22);
-            _windowsUpdate.Text = P5PManager.Instance.Value("label.launch.windows.update");
+            _windowsUpdate.Text = StringsManager.Instance.Value("label.launch.windows.update");
             _windowsUpdate.CheckedChanged += (s, e) => ApplicationController.Instance.LaunchWindowsUpdate = _windowsUpdate.Checked;
             _accept.Bounds = new Rectangle(300, 240, 80, 26);
-            _accept.Text = P5PManager.Instance.Value("button.accept");
+            _accept.Text = StringsManager.Instance.Value("button.accept");
             _accept.Click += OnAccept;
             _cancel.Bounds = new Rectangle(388, 240, 80, 26);
-            _cancel.Text = P5PManager.Instance.Value("button.cancel");
+            _cancel.Text = StringsManager.Instance.Value("button.cancel");
             _cancel.Click += (s, e) => ApplicationController.Instance.UpdateAction(ApplicationActions.Cancel);
             AcceptButton = _accept;
 
@@ -125,7 +125,7 @@ namespace appupdater
             ExecutionRequest request = controller.ExecutionRequest;
             bool working = IsWorking(viewState);
             _state = viewState;
-            _message.Text = P5PManager.Instance.Value("state." + viewState);
+            _message.Text = StringsManager.Instance.Value("state." + viewState);
             _accept.Enabled = !working;
             foreach (Control control in _body)
             {
@@ -261,7 +261,7 @@ namespace appupdater
                 return;
             }
             _progress.Value = Math.Max(0, Math.Min(100, status.PercentBytesDownloaded));
-            _progressText.Text = status.Build.LocalizedApplicationName + ": " + String.Format(P5PManager.Instance.Value("download.progress"),
+            _progressText.Text = status.Build.LocalizedApplicationName + ": " + String.Format(StringsManager.Instance.Value("download.progress"),
                 FormatStringHelper.FormatKBorMB(status.TotalBytesDownloaded), FormatStringHelper.FormatKBorMB(status.TotalBytesToDownload));
         }
 
@@ -358,7 +358,7 @@ namespace appupdater
             List<string> lines = new List<string>();
             foreach (MeldanixExitCode failure in failures ?? new MeldanixExitCode[0])
             {
-                lines.Add(P5PManager.Instance.Value("dependency." + failure));
+                lines.Add(StringsManager.Instance.Value("dependency." + failure));
             }
             return String.Join("\r\n", lines);
         }

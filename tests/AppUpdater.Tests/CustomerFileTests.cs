@@ -72,12 +72,12 @@ namespace AppUpdater.Tests
         public void TokensAreReplacedFromTheShippedFiles()
         {
             // application.name is "MelvaTo"; the build id of the overrides file is 1.0.100.00
-            Assert.Equal("MelvaTo is up to date.", P5PManager.Instance.Value("no.update.found"));
-            Assert.Equal("unknown.key", P5PManager.Instance.Value("unknown.key"));
-            Assert.Equal("100", P5PManager.Instance.BDID);
-            Assert.Equal("http://host/100/feed", P5IManager.Instance.TokenReplace("http://host/{bdid}/feed"));
-            Assert.Equal("", P5IManager.Instance.TokenReplace("null"));
-            Assert.Equal("MelvaTo Updater for MelvaTo", P5PManager.Instance.Value("test.title.app"));
+            Assert.Equal("MelvaTo is up to date.", StringsManager.Instance.Value("no.update.found"));
+            Assert.Equal("unknown.key", StringsManager.Instance.Value("unknown.key"));
+            Assert.Equal("100", StringsManager.Instance.BDID);
+            Assert.Equal("http://host/100/feed", SettingsManager.Instance.TokenReplace("http://host/{bdid}/feed"));
+            Assert.Equal("", SettingsManager.Instance.TokenReplace("null"));
+            Assert.Equal("MelvaTo Updater for MelvaTo", StringsManager.Instance.Value("test.title.app"));
         }
 
         [Fact]

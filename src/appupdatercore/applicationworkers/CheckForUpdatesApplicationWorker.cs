@@ -27,7 +27,7 @@ namespace appupdatercore.applicationworkers
         {
             Logger.Instance.Debug("Inside DoWork(), About to download DownloadProtectedPublicKey");
             ProtectedKeyStatus status;
-            ApplicationController.Instance.PublicKey = DownloadProtectedPublicKey(P5IManager.Instance.Value(AppConstants.URL_PUBLIC_KEY), out status);
+            ApplicationController.Instance.PublicKey = DownloadProtectedPublicKey(SettingsManager.Instance.Value(AppConstants.URL_PUBLIC_KEY), out status);
             Logger.Instance.Debug("Inside DoWork(), Passed DownloadProtectedPublicKey");
 
 
@@ -36,23 +36,23 @@ namespace appupdatercore.applicationworkers
                 switch (status)
                 {
                     case ProtectedKeyStatus.ProxyAuthFailure:
-                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.Proxy407, P5PManager.Instance.Value("proxy.407.prompt"));
+                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.Proxy407, StringsManager.Instance.Value("proxy.407.prompt"));
                         break;
 
                     case ProtectedKeyStatus.KeyFormatFailure:
-                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.InvalidPublicKeyFormat, P5PManager.Instance.Value("ui.network.failure.suggestions"));
+                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.InvalidPublicKeyFormat, StringsManager.Instance.Value("ui.network.failure.suggestions"));
                         break;
 
                     case ProtectedKeyStatus.EmptyUrlString:
-                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.EmptyPublicKeyUrl, P5PManager.Instance.Value("ui.network.failure.suggestions"));
+                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.EmptyPublicKeyUrl, StringsManager.Instance.Value("ui.network.failure.suggestions"));
                         break;
                     
                     case ProtectedKeyStatus.CertError:
-                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.CertNotFoundToVerifyXml, P5PManager.Instance.Value("ui.network.failure.suggestions"));
+                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.CertNotFoundToVerifyXml, StringsManager.Instance.Value("ui.network.failure.suggestions"));
                         break;
                         
                     default:
-                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.NoInternet, P5PManager.Instance.Value("ui.network.failure.suggestions"));
+                        e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.NoInternet, StringsManager.Instance.Value("ui.network.failure.suggestions"));
                         break;
                 }
 
@@ -73,7 +73,7 @@ namespace appupdatercore.applicationworkers
             {
                 ApplicationController.Instance.SetShouldRunAgainIfInstructed(false);
                 e.Result = new ApplicationWorkerResult(appupdaterrules8.MeldanixExitCode.UpdateNotFound,
-                    P5PManager.Instance.Value("no.update.found"));
+                    StringsManager.Instance.Value("no.update.found"));
                 return;
             }
 

@@ -348,7 +348,7 @@ namespace appupdatercore.applicationworkers
         private bool DownloadProtectedPublicKey(DoWorkEventArgs e)
         {
             CommandLineOption option = ApplicationController.Instance.CommandLineManager.GetGivenOptionFromString("publickeyurl");
-            string url = null == option ? P5IManager.Instance.Value("url.public.key") : option.Argument;
+            string url = null == option ? SettingsManager.Instance.Value("url.public.key") : option.Argument;
             XmlNode publicKeyNode = root.AppendChild(doc.CreateElement("protectedPublicKey"));
 
             if (null != publicKeyNode.Attributes)
@@ -374,17 +374,17 @@ namespace appupdatercore.applicationworkers
             {
                 case CheckForUpdatesApplicationWorker.ProtectedKeyStatus.ProxyAuthFailure:
                     AppendErrorNode(publicKeyNode, "407 Download Error");
-                    e.Result = new ApplicationWorkerResult(MeldanixExitCode.Proxy407, P5PManager.Instance.Value("proxy.407.prompt"));
+                    e.Result = new ApplicationWorkerResult(MeldanixExitCode.Proxy407, StringsManager.Instance.Value("proxy.407.prompt"));
                     break;
 
                 case CheckForUpdatesApplicationWorker.ProtectedKeyStatus.KeyFormatFailure:
                     AppendErrorNode(publicKeyNode, "Invalid Public Key Format");
-                    e.Result = new ApplicationWorkerResult(MeldanixExitCode.InvalidPublicKeyFormat, P5PManager.Instance.Value("interenet.connection.required"));
+                    e.Result = new ApplicationWorkerResult(MeldanixExitCode.InvalidPublicKeyFormat, StringsManager.Instance.Value("interenet.connection.required"));
                     break;
 
                 default:
                     AppendErrorNode(publicKeyNode, "No Internet");
-                    e.Result = new ApplicationWorkerResult(MeldanixExitCode.NoInternet, P5PManager.Instance.Value("interenet.connection.required"));
+                    e.Result = new ApplicationWorkerResult(MeldanixExitCode.NoInternet, StringsManager.Instance.Value("interenet.connection.required"));
                     break;
             }
 

@@ -43,8 +43,8 @@ namespace appupdatercore.common
 
         public static string FormatKBorMB(long p)
         {
-            string kb = P5PManager.Instance.Value("kb");            
-            string mb = P5PManager.Instance.Value("mb");
+            string kb = StringsManager.Instance.Value("kb");            
+            string mb = StringsManager.Instance.Value("mb");
             
             double dob = System.Convert.ToDouble(p);
             double dmb = dob / 1000000;

@@ -787,7 +787,7 @@ namespace appupdatercore.controllers
                 UpdateAction( ApplicationActions.Exit );
                 return;
             }
-            DialogResult dr = MessageBox.Show( P5PManager.Instance.Value( "are.you.sure" ), P5PManager.Instance.Value( "button.quit" ), MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, CustomerFileSupport.IsRTLLanguage ? MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign : 0 );
+            DialogResult dr = MessageBox.Show( StringsManager.Instance.Value( "are.you.sure" ), StringsManager.Instance.Value( "button.quit" ), MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1, CustomerFileSupport.IsRTLLanguage ? MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign : 0 );
             if (dr == DialogResult.Yes)
             {
                 UpdateAction( ApplicationActions.Exit );
@@ -807,8 +807,8 @@ namespace appupdatercore.controllers
             }
             // Show an error dialog to inform user.
             Logger.Instance.Error( "Duplication detected: " + downloadFileName + ", App Name = " + localizedAppName );
-            string message_template = P5PManager.Instance.Value( "duplicate.download.message" );
-            string caption = P5PManager.Instance.Value( "duplicate.download.caption" );
+            string message_template = StringsManager.Instance.Value( "duplicate.download.message" );
+            string caption = StringsManager.Instance.Value( "duplicate.download.caption" );
             string message = string.Format( message_template, downloadFileName );
             if (ExecutionRequest.VisibleUI && !ExecutionRequest.RunAsService)
                 MessageBox.Show( message, caption );
@@ -1066,7 +1066,7 @@ namespace appupdatercore.controllers
                     deps.Add( MeldanixExitCode.OSisXPandSp3Missing );
                 }
             }
-            if (P5IManager.Instance.ValueAsBool( "check.dot.net.dependency", true ))
+            if (SettingsManager.Instance.ValueAsBool( "check.dot.net.dependency", true ))
             {
                 if (!IsDotNet35Sp1Installed())
                 {

@@ -50,19 +50,19 @@ namespace appupdatercore.managers
         {
             if (string.IsNullOrEmpty(masterUrl))
             {
-                masterUrl = P5IManager.Instance.Value("url.master.record");
+                masterUrl = SettingsManager.Instance.Value("url.master.record");
             }
             Logger.Instance.Info("Master URL: " + masterUrl);
 
             masterRecordXml = ApplicationController.DownloadText(masterUrl);
             if (string.IsNullOrEmpty(masterRecordXml))
             {
-                return new ApplicationWorkerResult(MeldanixExitCode.InvalidMasterRecordFormat, P5PManager.Instance.Value("internet.connectivity.issues"));
+                return new ApplicationWorkerResult(MeldanixExitCode.InvalidMasterRecordFormat, StringsManager.Instance.Value("internet.connectivity.issues"));
             }
             if (!ApplicationController.ValidateSignature(masterRecordXml, "MasterUpdateRecord"))
             {
                 Logger.Instance.Error("BuildUpdateManager.DownloadAndAttachBuildUpdateUrls failed on MasterUpdateRecord signature, xml = " + masterRecordXml);
-                return new ApplicationWorkerResult(MeldanixExitCode.InvalidMasterSignature, P5PManager.Instance.Value("no.update.found"));
+                return new ApplicationWorkerResult(MeldanixExitCode.InvalidMasterSignature, StringsManager.Instance.Value("no.update.found"));
             }
             return null;
         }
@@ -103,7 +103,7 @@ namespace appupdatercore.managers
             catch (Exception ex)
             {
                 Logger.Instance.Error("BuildUpdateManager.DownloadAndAttachBuildUpdateUrls failed on MasterUpdateRecord xml parsing: " + ex + "\nxml = " + masterRecordXml);
-                return new ApplicationWorkerResult(MeldanixExitCode.InvalidMasterRecordFormat, P5PManager.Instance.Value("error.parsing.xml"));
+                return new ApplicationWorkerResult(MeldanixExitCode.InvalidMasterRecordFormat, StringsManager.Instance.Value("error.parsing.xml"));
             }
 
             return null;
@@ -204,7 +204,7 @@ namespace appupdatercore.managers
             }
             Logger.Instance.Error("BuildUpdateManager.LoadBuildUpdateRecord failed to match OS, xml = " + xml);
 
-            return new ApplicationWorkerResult(MeldanixExitCode.UpdateNotFound, P5PManager.Instance.Value("no.update.found"));
+            return new ApplicationWorkerResult(MeldanixExitCode.UpdateNotFound, StringsManager.Instance.Value("no.update.found"));
         }
 
         public static ApplicationWorkerResult LoadAllBuildUpdateRecords(BuildIdentifier build)
@@ -234,12 +234,12 @@ namespace appupdatercore.managers
             if (string.IsNullOrEmpty(buildUpdateXml))
             {
                 Logger.Instance.Error("Lost connectivity: " + build.UpdateUrl);
-                return new ApplicationWorkerResult(MeldanixExitCode.DownloadException, P5PManager.Instance.Value("Lost.Connectivity"));
+                return new ApplicationWorkerResult(MeldanixExitCode.DownloadException, StringsManager.Instance.Value("Lost.Connectivity"));
             }
             if (!ApplicationController.ValidateSignature(buildUpdateXml, "Application_Update"))
             {
                 Logger.Instance.Error("BuildUpdateManager.LoadBuildUpdateRecord failed on Application_Update signature, xml = " + buildUpdateXml);
-                return new ApplicationWorkerResult(MeldanixExitCode.InvalidApplicationSpecificSignature, P5PManager.Instance.Value("update.sha.error"));
+                return new ApplicationWorkerResult(MeldanixExitCode.InvalidApplicationSpecificSignature, StringsManager.Instance.Value("update.sha.error"));
             }
 
             // Parse XML
@@ -268,7 +268,7 @@ namespace appupdatercore.managers
         {
             try
             {
-                int daysToMaintainOrphans = Convert.ToInt32(P5IManager.Instance.Value("days.delete.orphan.downloads"));
+                int daysToMaintainOrphans = Convert.ToInt32(SettingsManager.Instance.Value("days.delete.orphan.downloads"));
                 Logger.Instance.Info("CleanOrphanedDownloads older than " + daysToMaintainOrphans + " days");
 
                 // Download and root directory

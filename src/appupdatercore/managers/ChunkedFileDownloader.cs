@@ -46,7 +46,7 @@ namespace appupdatercore.managers
             _fileLock = new object();
 
             bool tmp;
-            bool ok = bool.TryParse(P5IManager.Instance.Value("largefile.webclient.use.nocache.header"),
+            bool ok = bool.TryParse(SettingsManager.Instance.Value("largefile.webclient.use.nocache.header"),
                                    out tmp);
             _noCache = !ok || tmp;
 

@@ -274,7 +274,7 @@ namespace appupdatercore.managers
                     rule.ClassName,
                     "IsRequirementMet", rule.XmlMessageIn));
 
-                return new ApplicationWorkerResult(MeldanixExitCode.RuleSigningConflict, P5PManager.Instance.Value("rule.signing.conflict"));
+                return new ApplicationWorkerResult(MeldanixExitCode.RuleSigningConflict, StringsManager.Instance.Value("rule.signing.conflict"));
             }
             catch (Exception exception)
             {

@@ -150,9 +150,9 @@ namespace appupdatercore.models
 
         private void ReadSettings()
         {
-            ExecuteRules = P5IManager.Instance.ValueAsBool("execute.rules", true);
-            RequireRuleCertificateCheck = P5IManager.Instance.ValueAsBool("require.rule.certificate.check", true);
-            RequirePatchCertificateCheck = P5IManager.Instance.ValueAsBool("require.patch.certificate.check", true);
+            ExecuteRules = SettingsManager.Instance.ValueAsBool("execute.rules", true);
+            RequireRuleCertificateCheck = SettingsManager.Instance.ValueAsBool("require.rule.certificate.check", true);
+            RequirePatchCertificateCheck = SettingsManager.Instance.ValueAsBool("require.patch.certificate.check", true);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace appupdatercore.models
         /// </summary>
         public void GetProxySettingsFromCui()
         {
-            string tool = P5IManager.Instance.Value("application.cui.path", "");
+            string tool = SettingsManager.Instance.Value("application.cui.path", "");
             if (string.IsNullOrEmpty(tool) || !System.IO.File.Exists(tool))
             {
                 Logger.Instance.Info("No console tool to read the proxy settings from: " + tool);

@@ -110,7 +110,7 @@ namespace appupdatercore.utility
 			if (b != null) {
 				b.FlatStyle = FlatStyle.Flat;
 				b.FlatAppearance.BorderSize = 0;
-				b.ForeColor = LookAndFeelManager.ColorFromString(P5IManager.Instance.Value("color.button"));
+				b.ForeColor = LookAndFeelManager.ColorFromString(SettingsManager.Instance.Value("color.button"));
 			}
 			else {
 				CheckBox ch = c as CheckBox;
@@ -120,8 +120,8 @@ namespace appupdatercore.utility
 				else {
 					LinkLabel l = c as LinkLabel;
 					if (l != null) {
-						l.LinkColor = LookAndFeelManager.ColorFromString(P5IManager.Instance.Value("color.url"));
-						l.ForeColor = LookAndFeelManager.ColorFromString(P5IManager.Instance.Value("color.url"));
+						l.LinkColor = LookAndFeelManager.ColorFromString(SettingsManager.Instance.Value("color.url"));
+						l.ForeColor = LookAndFeelManager.ColorFromString(SettingsManager.Instance.Value("color.url"));
 					}
 					else {
 						ProgressBar p = c as ProgressBar;
@@ -136,11 +136,11 @@ namespace appupdatercore.utility
 							else {
 								Label lbl = c as Label;
 								if (lbl != null)
-									lbl.ForeColor = LookAndFeelManager.ColorFromString(P5IManager.Instance.Value("color.label"));
+									lbl.ForeColor = LookAndFeelManager.ColorFromString(SettingsManager.Instance.Value("color.label"));
 								
 								ITitleLabel tl = c as ITitleLabel;
 								if (tl != null)
-									tl.ForeColor = LookAndFeelManager.ColorFromString(P5IManager.Instance.Value("color.label.title"));
+									tl.ForeColor = LookAndFeelManager.ColorFromString(SettingsManager.Instance.Value("color.label.title"));
 							}
 						}
 					}

@@ -13,7 +13,7 @@ namespace appupdatercore.utility
             {
                 if (string.IsNullOrEmpty(_registryBaseDir))
                 {
-                    _registryBaseDir = P5IManager.Instance.Value("registry.baseDirectory");
+                    _registryBaseDir = SettingsManager.Instance.Value("registry.baseDirectory");
                 }
 
                 return _registryBaseDir;

@@ -142,7 +142,7 @@ namespace appupdatercore.utility
                 {
                     if (instance != null) return instance;
 
-                    string value = P5IManager.Instance.Value("log.level");
+                    string value = SettingsManager.Instance.Value("log.level");
 
                     ErrorLevel assignLevel;
 

@@ -16,9 +16,9 @@ namespace appupdatercore.utility
             string val = "";
             if (!string.IsNullOrEmpty(language))
             {
-                val += P5IManager.Instance.Value(settingsBaseName + "." + language) + ",";
+                val += SettingsManager.Instance.Value(settingsBaseName + "." + language) + ",";
             }
-            val += P5IManager.Instance.Value(settingsBaseName);
+            val += SettingsManager.Instance.Value(settingsBaseName);
             return appupdatercommon.utilities.LookAndFeelManager.FindInstalledFontFamily(val);
         }
     }

@@ -24,7 +24,7 @@ namespace appupdatercore.utility
             if(!string.IsNullOrEmpty(stringFile)) CustomerFileSupport.LoadStrings(stringFile, customer, variant, language, string_keys);
         }
 
-        public string P5IValue(string key)
+        public string SettingValue(string key)
         {
             string result;
             if (setting_keys.TryGetValue(key, out result))
@@ -34,7 +34,7 @@ namespace appupdatercore.utility
             return key;
         }
 
-        public string P5PValue(string key)
+        public string StringValue(string key)
         {
             string result;
             if (string_keys.TryGetValue(key, out result))

@@ -13,7 +13,7 @@ namespace appupdatercommon.utilities.BundleApplicationRepairTool
 
         public void WriteMetadata(bool runInteractive)
         {
-            string tool = P5IManager.Instance.Value("bart.tool.path", "");
+            string tool = SettingsManager.Instance.Value("bart.tool.path", "");
             if (string.IsNullOrEmpty(tool))
             {
                 Logger.Instance.Error("No bart.tool.path setting, BART is not registered");

@@ -3,14 +3,14 @@ using appupdatercore.controllers;
 
 namespace appupdatercore.utility
 {
-    public class P5IManager
+    public class SettingsManager
     {
         #region Singleton
         
-        private static volatile P5IManager instance;
+        private static volatile SettingsManager instance;
         private static readonly System.Object syncRoot = new System.Object();
 
-        public static P5IManager Instance
+        public static SettingsManager Instance
         {
             get
             {
@@ -18,7 +18,7 @@ namespace appupdatercore.utility
                 {
                     lock (syncRoot)
                     {
-                        if (instance == null) instance = new P5IManager();
+                        if (instance == null) instance = new SettingsManager();
                     }
                 }
 
@@ -31,7 +31,7 @@ private readonly Dictionary<string, string> keys = new Dictionary<string, string
 private readonly string module;
 private readonly string ext;
 
-        private P5IManager()
+        private SettingsManager()
         {
             module = ApplicationController.Instance.Settings.ModuleName;
             ext = ApplicationController.Instance.Settings.ResourceExtension;
@@ -80,7 +80,7 @@ private readonly string ext;
 
         public string TokenReplace(string source)
         {
-            if (source.Contains("{bdid}")) source = source.Replace("{bdid}", P5PManager.Instance.BDID);
+            if (source.Contains("{bdid}")) source = source.Replace("{bdid}", StringsManager.Instance.BDID);
             if (source.ToLowerInvariant() == "null") source = "";
             return source;
         }

@@ -4,14 +4,14 @@ using appupdatercore.controllers;
 
 namespace appupdatercore.utility
 {
-    public class P5PManager
+    public class StringsManager
     {
         #region Singleton
         
-        private static volatile P5PManager instance;
+        private static volatile StringsManager instance;
         private static readonly System.Object syncRoot = new System.Object();
 
-        public static P5PManager Instance
+        public static StringsManager Instance
         {
             get
             {
@@ -19,7 +19,7 @@ namespace appupdatercore.utility
                 {
                     lock (syncRoot)
                     {
-                        if (instance == null) instance = new P5PManager();
+                        if (instance == null) instance = new StringsManager();
                     }
                 }
             
@@ -33,7 +33,7 @@ private readonly string module;
 private readonly string ext;
 public readonly string BDID;
 
-        private P5PManager()
+        private StringsManager()
         {
             module = ApplicationController.Instance.Settings.ModuleName;
             ext = ApplicationController.Instance.Settings.ResourceExtension;
