@@ -4,6 +4,7 @@ using appupdatercore.managers;
 using appupdatercore.models;
 using appupdatercore.Tracking;
 using appupdatercore.Tracking.Models;
+using appupdaterrules8;
 
 namespace appupdatercore.applicationworkers
 {
@@ -27,7 +28,7 @@ namespace appupdatercore.applicationworkers
                 if (ApplicationController.Instance.ExecutionRequest.Terminate)
                 {
                     bool started = BuildUpdateManager.LaunchInstallation(build, false, Doorway.InstallAddSleep);
-                    ApplicationController.Instance.ExitApplication(!started ? true : false, started ? 5 : -47);
+                    ApplicationController.Instance.ExitApplication(!started, started ? (int)MeldanixExitCode.UpdateSuccessful : (int)MeldanixExitCode.UpdateFailed);
                 }
                 else
                 {

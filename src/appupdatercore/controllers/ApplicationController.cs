@@ -169,7 +169,7 @@ namespace appupdatercore.controllers
                     break;
                 case ExecutionRequest.PrimaryFunction.AULauncherUACCallback:  // -auluac (svcfor)
                     RunAULauncherUACCallback();
-                    ExitApplication( -40 );             // changed this to run again when it is done
+                    ExitApplication( (int)MeldanixExitCode.RunAgain );             // changed this to run again when it is done
                     break;
                 case ExecutionRequest.PrimaryFunction.DebugUI:                // -debugui
                     CommandLineOption debugUIType = CommandLineManager.GetGivenOptionFromString( "debugui" );
@@ -180,7 +180,7 @@ namespace appupdatercore.controllers
             catch (CommandLineException ex)
             {
                 Logger.Instance.Error( ex.ToString() );
-                ExitApplication( -13 );
+                ExitApplication( (int)MeldanixExitCode.InvalidCommandType );
             }
             catch (Exception ex)
             {
@@ -189,7 +189,7 @@ namespace appupdatercore.controllers
                 // on our code to show dependency missing UI
                 if (ExecutionRequest.Function == ExecutionRequest.PrimaryFunction.DebugUI)
                 {
-                    ExitApplication( -36 );
+                    ExitApplication( (int)MeldanixExitCode.UnhandledGeneralException );
                 }
                 else if (Process.GetCurrentProcess().SessionId != 0)
                 {
@@ -360,12 +360,12 @@ namespace appupdatercore.controllers
                         if (null != form)
                             SetWindowLong( new HandleRef( form, form.Handle ), -8, parent.MainWindowHandle.ToInt32() );
                         parent.EnableRaisingEvents = true;
-                        parent.Exited += ( a, b ) => { Instance.ExitApplication( 6 ); };
+                        parent.Exited += ( a, b ) => { Instance.ExitApplication( (int)MeldanixExitCode.UserTermination ); };
                     }
                     catch (Exception ex)
                     {
                         Logger.Instance.Error( "Failed to attach to specified parent process: " + ex );
-                        Instance.ExitApplication( 6 );
+                        Instance.ExitApplication( (int)MeldanixExitCode.UserTermination );
                         return;
                     }
                 }
@@ -435,7 +435,7 @@ namespace appupdatercore.controllers
                     if (process.Id != current.Id)
                     {
                         Logger.Instance.Error( "AssertNoDuplicateInstancesExecuting: AU already running (thier pid " + process.Id + ", our pid " + current.Id + ")" );
-                        Environment.ExitCode = -999;
+                        Environment.ExitCode = (int)MeldanixExitCode.DuplicateInstanceExit;
                         Instance.ExitApplication( Environment.ExitCode );
                     }
                 }
@@ -457,7 +457,7 @@ namespace appupdatercore.controllers
 
             //The runagain flag allows us to run again if the user said they wanted to run again
             if (ExecutionRequest != null && ExecutionRequest.CheckRunAgain && runAgainIfInstructed)
-                code = -40;
+                code = (int)MeldanixExitCode.RunAgain;
             Logger.Instance.Error( "ExitApplication code(" + code + ")" + (origcode != code ? ", original(" + origcode + ")" : "") );
 
             // hide the icon.
@@ -537,11 +537,11 @@ namespace appupdatercore.controllers
                     }
                     else if (_state == ApplicationStates.Finished)
                     {
-                        ExitApplication( _shouldRunAgainIfInstructed, InstallationSuccess ? 5 : -47 );
+                        ExitApplication( _shouldRunAgainIfInstructed, InstallationSuccess ? (int)MeldanixExitCode.UpdateSuccessful : (int)MeldanixExitCode.UpdateFailed );
                     }
                     else
                     {
-                        ExitApplication( false, 6 );    // user exit
+                        ExitApplication( false, (int)MeldanixExitCode.UserTermination );    // user exit
                     }
                     break;
                 case ApplicationActions.Accept:
@@ -595,7 +595,7 @@ namespace appupdatercore.controllers
                     else
                     {
                         int exitCode = (int)ExecutionRequest.GetFirstRuleFailureCode();
-                        Instance.ExitApplication( exitCode == 0 ? -34 : exitCode );
+                        Instance.ExitApplication( exitCode == 0 ? (int)MeldanixExitCode.RuleExecutionFailure : exitCode );
                     }
                 }
                 else if (ExecutionRequest.GetBuildUpdatesReadyToDownloadCount() <= 0)
@@ -677,7 +677,7 @@ namespace appupdatercore.controllers
                 }
                 else
                 {
-                    Instance.ExitApplication( InstallationSuccess ? 5 : -47 );
+                    Instance.ExitApplication( InstallationSuccess ? (int)MeldanixExitCode.UpdateSuccessful : (int)MeldanixExitCode.UpdateFailed );
                 }
                 break;
             case ApplicationStates.ExitApplication:
@@ -691,7 +691,7 @@ namespace appupdatercore.controllers
                 break;
             case ApplicationStates.Finished:
                 _shouldRunAgainIfInstructed = !InstallationSuccess;
-                ExitApplication( _shouldRunAgainIfInstructed, InstallationSuccess ? 5 : -47 );
+                ExitApplication( _shouldRunAgainIfInstructed, InstallationSuccess ? (int)MeldanixExitCode.UpdateSuccessful : (int)MeldanixExitCode.UpdateFailed );
                 break;
             case ApplicationStates.NoUpdateAvailable:
                 _shouldRunAgainIfInstructed = false;
@@ -707,21 +707,21 @@ namespace appupdatercore.controllers
                 switch (viewState)
                 {
                 case ApplicationStates.Finished:
-                    Instance.ExitApplication( _shouldRunAgainIfInstructed, InstallationSuccess ? 5 : -47 );
+                    Instance.ExitApplication( _shouldRunAgainIfInstructed, InstallationSuccess ? (int)MeldanixExitCode.UpdateSuccessful : (int)MeldanixExitCode.UpdateFailed );
                     break;
                 case ApplicationStates.ExitApplication:
-                    Instance.ExitApplication( 6 );
+                    Instance.ExitApplication( (int)MeldanixExitCode.UserTermination );
                     break;
                 case ApplicationStates.WorkerFailed:
                 case ApplicationStates.WorkerException:
-                    Instance.ExitApplication( -47 );
+                    Instance.ExitApplication( (int)MeldanixExitCode.UpdateFailed );
                     break;
                 case ApplicationStates.NoUpdateAvailable:
-                    Instance.ExitApplication( 2 );
+                    Instance.ExitApplication( (int)MeldanixExitCode.UpdateNotFound );
                     break;
                 case ApplicationStates.WindowsUpdateRecommended:
                     Logger.Instance.Error( "Exit since UI is invisible and state is " + viewState );
-                    Instance.ExitApplication( -48 );
+                    Instance.ExitApplication( (int)MeldanixExitCode.WindowsUpdateRecommended );
                     break;
                 }
             }
@@ -812,7 +812,7 @@ namespace appupdatercore.controllers
             string message = string.Format( message_template, downloadFileName );
             if (ExecutionRequest.VisibleUI && !ExecutionRequest.RunAsService)
                 MessageBox.Show( message, caption );
-            Environment.ExitCode = -24;
+            Environment.ExitCode = (int)MeldanixExitCode.InstanceWithDuplicateDownload;
             Instance.ExitApplication( Environment.ExitCode );
         }
 
@@ -1059,7 +1059,7 @@ namespace appupdatercore.controllers
                 Logger.Instance.Error( "EnforceXPSP3 did not pass" );
                 if (ExecutionRequest.Function == ExecutionRequest.PrimaryFunction.DebugUI)
                 {
-                    ExitApplication( -38 );
+                    ExitApplication( (int)MeldanixExitCode.OSisXPandSp3Missing );
                 }
                 else
                 {
@@ -1073,7 +1073,7 @@ namespace appupdatercore.controllers
                     Logger.Instance.Error( "EnforceDotNet35SP1 did not pass" );
                     if (ExecutionRequest.Function == ExecutionRequest.PrimaryFunction.DebugUI)
                     {
-                        ExitApplication( -30 );
+                        ExitApplication( (int)MeldanixExitCode.DotNet35Sp1Missing );
                     }
                     else
                     {

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using appupdatercore.applicationworkers;
+using appupdatercore.common;
 using appupdatercore.controllers;
 using appupdatercore.models;
 using appupdatercommon.utilities;
@@ -244,7 +245,7 @@ namespace appupdatercore.managers
                 methodInfo.Invoke(null, parameters);
                 rule.ExecuteXmlOut = parameters[1] as string;
 
-                if (ruleApiVersion > 1)
+                if (ruleApiVersion > AppConstants.RULE_LEGACY_API_VERSION)
                 {
                     LogRuleData(ruleApiVersion, t);
                 }
@@ -330,13 +331,13 @@ namespace appupdatercore.managers
                 MethodInfo methodInfo = type.GetMethod("GetApiVersion");
                 if (methodInfo == null)
                 {
-                    return 1;
+                    return AppConstants.RULE_LEGACY_API_VERSION;
                 }
 
                 object result = methodInfo.Invoke(null, null);
 
                 int version;
-                if (int.TryParse((result ?? "").ToString(), out version) && version > 1)
+                if (int.TryParse((result ?? "").ToString(), out version) && version > AppConstants.RULE_LEGACY_API_VERSION)
                 {
                     return version;
                 }
@@ -346,7 +347,7 @@ namespace appupdatercore.managers
                 Logger.Instance.Error("Attempt to GetRuleApiVersion failed: " + exception);
             }
 
-            return 1;
+            return AppConstants.RULE_LEGACY_API_VERSION;
         }
 
         private static void LogRuleData(int api, Type type)

@@ -4,6 +4,7 @@ using System.Xml;
 using appupdatercommon.utilities;
 using appupdatercore.controllers;
 using appupdatercore.Win32;
+using appupdaterrules8;
 using System.Collections.Generic;
 
 namespace appupdatercore.utility
@@ -283,12 +284,12 @@ namespace appupdatercore.utility
             }
             catch (FileNotFoundException)
             {
-                Environment.ExitCode = -29;
+                Environment.ExitCode = (int)MeldanixExitCode.MissingFiles;
                 Environment.Exit(Environment.ExitCode);
             }
             catch (Exception)
             {
-                Environment.ExitCode = 53;
+                Environment.ExitCode = (int)MeldanixExitCode.FileAccessDenied;
                 Environment.Exit(Environment.ExitCode);
             }
         }
