@@ -10,7 +10,6 @@ namespace appupdaterrules3
 
         public XmlData()
         {
-            return;
         }
     }
 }

@@ -732,8 +732,7 @@ namespace appupdatercore.controllers
         ApplicationWorkerResult ApplicationWorkerRunSynchronously( IApplicationWorker applicationWorker )
         {
             _applicationWorker = applicationWorker;
-            ApplicationWorkerResult result = _applicationWorker.RunSynchronously( null );
-            return result;
+            return _applicationWorker.RunSynchronously( null );
         }
 
         void ApplicationWorkerStartAsync( ApplicationStates asState, IApplicationWorker applicationWorker )

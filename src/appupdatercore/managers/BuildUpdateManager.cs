@@ -168,7 +168,7 @@ namespace appupdatercore.managers
                 if (buildId != null && buildId == find)
                 {
                     string urgencyNodeText = XmlUtility.GetXmlChildNodeText(node, "Urgency", ns);
-                    return string.IsNullOrEmpty(urgencyNodeText) ? false : true;
+                    return !string.IsNullOrEmpty(urgencyNodeText);
                 }
             }
 

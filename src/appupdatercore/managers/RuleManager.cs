@@ -134,7 +134,7 @@ namespace appupdatercore.managers
                 }
             }
 
-            if (fileExists == false)
+            if (!fileExists)
             {
                 Logger.Instance.Info("Rule download url = " + rule.Url);
 

@@ -142,7 +142,7 @@ namespace appupdatercore.models
                 // The match/version attribute supports rollout control for record selection
                 // version 0: The Match node may exist, but be ignored (this is the condition we enter by NOT REQUESTING IT at the beginning of this IF block)
                 // version 1: The old properties of the Build object match, but the Languages property are ALSO considered
-                var requestedVersion = XmlUtility.GetXmlAttributeInt32(matchNode, "version", (int)0);
+                var requestedVersion = XmlUtility.GetXmlAttributeInt32(matchNode, "version", 0);
                 if (requestedVersion >= 1)
                 {
                     // Perform language check... (similar to old "OS" checking)
@@ -208,7 +208,7 @@ namespace appupdatercore.models
 
         public void CheckAndLogSizingErrors()
         {
-            float chunkSizeDivision = (float) FileSize/(float) ChunkSize;
+            float chunkSizeDivision = (float) FileSize/ChunkSize;
             var expectedChunks = (int)Math.Ceiling(chunkSizeDivision);
             if (Chunks.Length != expectedChunks)
             {

@@ -41,7 +41,7 @@ namespace appupdatercore.models
                 {
                     return 0;
                 }
-                return  (int)((double)TotalBytesDownloaded / (double)TotalBytesToDownload * 100);
+                return  (int)((double)TotalBytesDownloaded / TotalBytesToDownload * 100);
             }
         }
 

@@ -98,7 +98,7 @@ namespace appupdatercore.utility
                 return false;
             }
 
-            if ((int) msgLevel > (int) level)
+            if (msgLevel > level)
             {
                 return false;
             }

@@ -35,7 +35,7 @@ namespace appupdatercore.utility
             }
             if (lang == "en")
             {
-                if (bStripEnglish==true)
+                if (bStripEnglish)
                     lang = "";
             }
             

@@ -19,7 +19,7 @@ namespace appupdatercore.utility
 
         public static int GetXmlChildNodeInt32(XmlNode node, string path, XmlNamespaceManager ns, int otherwise)
         {
-            return (int)GetXmlChildNodeInt64(node, path, ns, (long)otherwise);
+            return (int)GetXmlChildNodeInt64(node, path, ns, otherwise);
         }
 
         public static long GetXmlChildNodeInt64(XmlNode node, string path, XmlNamespaceManager ns, long otherwise)
