@@ -39,10 +39,10 @@ namespace appupdatercore.Tracking
             var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).ID;
             if (!string.IsNullOrEmpty(buildId))
             {
-                var tmp = buildId.Split('.');
-                if (tmp.Length == 4)
+                var parts = buildId.Split('.');
+                if (parts.Length == 4)
                 {
-                    int.TryParse(tmp[2], out bdid);
+                    int.TryParse(parts[2], out bdid);
                 }
             }
 
@@ -56,10 +56,10 @@ namespace appupdatercore.Tracking
             var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).ID;
             if (!string.IsNullOrEmpty(buildId))
             {
-                var tmp = buildId.Split('.');
-                if (tmp.Length == 4)
+                var parts = buildId.Split('.');
+                if (parts.Length == 4)
                 {
-                    int.TryParse(tmp[3], out rev);
+                    int.TryParse(parts[3], out rev);
                 }
             }
 
@@ -73,10 +73,10 @@ namespace appupdatercore.Tracking
             var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).UpdateRecord.UpdateTo;
             if (!string.IsNullOrEmpty(buildId))
             {
-                var tmp = buildId.Split('.');
-                if (tmp.Length == 4)
+                var parts = buildId.Split('.');
+                if (parts.Length == 4)
                 {
-                    int.TryParse(tmp[2], out bdid);
+                    int.TryParse(parts[2], out bdid);
                 }
             }
 
@@ -90,10 +90,10 @@ namespace appupdatercore.Tracking
             var buildId = ApplicationController.Instance.ExecutionRequest.Builds.First(build => build.SelectedForInstall && build.HasUpdateRecord).UpdateRecord.UpdateTo;
             if (!string.IsNullOrEmpty(buildId))
             {
-                var tmp = buildId.Split('.');
-                if (tmp.Length == 4)
+                var parts = buildId.Split('.');
+                if (parts.Length == 4)
                 {
-                    int.TryParse(tmp[3], out rev);
+                    int.TryParse(parts[3], out rev);
                 }
             }
 

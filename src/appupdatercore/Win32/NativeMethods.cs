@@ -189,18 +189,18 @@ namespace appupdatercore.Win32
         {
             Registry.Hive hive = Registry.Hive.LocalMachine;
             RegistryReader baseReader = RegistryReader.Open(hive, keyName);
-            var s = baseReader?.Read(keyValue, default(string));
+            var value = baseReader?.Read(keyValue, default(string));
             baseReader?.Dispose();
-            return s;
+            return value;
         }
 
         public static int? GetHKLMRegistryValueIntNullable(string keyName, string keyValue)
         {
             Registry.Hive hive = Registry.Hive.LocalMachine;
             RegistryReader baseReader = RegistryReader.Open(hive, keyName);
-            var s = baseReader?.Read(keyValue, default(int?));
+            var value = baseReader?.Read(keyValue, default(int?));
             baseReader?.Dispose();
-            return s;
+            return value;
         }
 
         public static List<string> GetHKLMSubKeyNames(string keyName)

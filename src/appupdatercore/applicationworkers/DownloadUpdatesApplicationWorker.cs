@@ -38,7 +38,7 @@ namespace appupdatercore.applicationworkers
                     Directory.CreateDirectory(rootFolder);
                 }
 
-                bool value;
+                bool downloaded;
                 lock (_syncRoot)
                 {
                     _current = new ChunkedFileDownloader(build, ApplicationController.Instance.DownloadUtility.Proxy);
@@ -46,7 +46,7 @@ namespace appupdatercore.applicationworkers
                 }
 
                 OnProgress(null);
-                value = _current.Download();
+                downloaded = _current.Download();
                 for (int i = 0; i < build.UpdateRecord.Chunks.Length; i++)
                 {
                     FileChunk chunk = build.UpdateRecord.Chunks[i];
@@ -56,7 +56,7 @@ namespace appupdatercore.applicationworkers
                     }
                 }
 
-                if (value)
+                if (downloaded)
                 {
                     if (ApplicationController.Instance.ExecutionRequest.ArchiveUpdates)
                     {

@@ -41,12 +41,12 @@ namespace appupdatercore.common
             return builder.ToString();
         }
 
-        public static string FormatKBorMB(long p)
+        public static string FormatKBorMB(long bytes)
         {
             string kb = StringsManager.Instance.Value("kb");            
             string mb = StringsManager.Instance.Value("mb");
             
-            double dob = System.Convert.ToDouble(p);
+            double dob = System.Convert.ToDouble(bytes);
             double dmb = dob / 1000000;
 
             string sret = string.Format("{0:F1} ", dmb >= 1 ? dmb : dob / 1000);

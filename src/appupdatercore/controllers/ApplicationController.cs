@@ -157,14 +157,14 @@ namespace appupdatercore.controllers
                     RunUIObeyingPrompts( RunType.Select );
                     break;
                 case ExecutionRequest.PrimaryFunction.CrashSoUpdate:          // -crashsoupdate
-                    ApplicationWorkerResult csuaw = ExecuteCheckForUpdates();
-                    if (csuaw.ExitCode == MeldanixExitCode.UpdateFound || csuaw.ExitCode == MeldanixExitCode.UrgentUpdateFound)
+                    ApplicationWorkerResult checkResult = ExecuteCheckForUpdates();
+                    if (checkResult.ExitCode == MeldanixExitCode.UpdateFound || checkResult.ExitCode == MeldanixExitCode.UrgentUpdateFound)
                     {
                         RunUIObeyingPrompts( RunType.Check );
                     }
                     else
                     {
-                        ExitApplication( (int)csuaw.ExitCode );
+                        ExitApplication( (int)checkResult.ExitCode );
                     }
                     break;
                 case ExecutionRequest.PrimaryFunction.AULauncherUACCallback:  // -auluac (svcfor)

@@ -45,10 +45,10 @@ namespace appupdatercore.managers
             _filename = BuildUpdateManager.GetRootDownloadFolder() + _updateRecord.PatchFilename;
             _fileLock = new object();
 
-            bool tmp;
+            bool noCache;
             bool ok = bool.TryParse(SettingsManager.Instance.Value("largefile.webclient.use.nocache.header"),
-                                   out tmp);
-            _noCache = !ok || tmp;
+                                   out noCache);
+            _noCache = !ok || noCache;
 
             Logger.Instance.Info("ChunkedFileDownloader: build(" + _build.ID + ") filename(" + _filename + ")");
         }

@@ -135,13 +135,13 @@ namespace appupdatercore.models
 
         public string ExtractHintFromID()
         {
-            string[] appData = ID.Split(".".ToCharArray());
+            string[] parts = ID.Split(".".ToCharArray());
 
-            if (appData.Length == 4)
+            if (parts.Length == 4)
             {
-                return appData[2];
+                return parts[2];
             }
-            else if (appData.Length == 1)
+            else if (parts.Length == 1)
             {
                 return ID;
             }

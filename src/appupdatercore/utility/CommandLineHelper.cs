@@ -45,36 +45,36 @@ namespace appupdatercore.utility
 
         private static string[] TranslateCommandLineArguments(IEnumerable<string> args)
         {
-            List<string> list = new List<string>();
+            List<string> arguments = new List<string>();
             string text = "";
-            foreach (string value in args)
+            foreach (string arg in args)
             {
-                text += (text.Length > 0 ? " " : "") + value;
+                text += (text.Length > 0 ? " " : "") + arg;
             }
-            string[] array = text.Split(';');
-            foreach (string value2 in array[0].Split('-'))
+            string[] fields = text.Split(';');
+            foreach (string option in fields[0].Split('-'))
             {
-                list.Add("-" + value2);
+                arguments.Add("-" + option);
             }
-            if (array.Length >= 2)
+            if (fields.Length >= 2)
             {
-                list.Insert(1, array[1]);
+                arguments.Insert(1, fields[1]);
             }
-            if (array.Length >= 3 && !string.IsNullOrEmpty(array[2]) && array[2] != "\"\"")
+            if (fields.Length >= 3 && !string.IsNullOrEmpty(fields[2]) && fields[2] != "\"\"")
             {
-                list.Add("-name");
-                list.Add(array[2]);
+                arguments.Add("-name");
+                arguments.Add(fields[2]);
             }
-            if (array.Length >= 4 && !string.IsNullOrEmpty(array[3]) && array[3] != "\"\"")
+            if (fields.Length >= 4 && !string.IsNullOrEmpty(fields[3]) && fields[3] != "\"\"")
             {
-                list.Add("-path");
-                list.Add(array[3]);
+                arguments.Add("-path");
+                arguments.Add(fields[3]);
             }
-            if (array.Length > 4 && array[4].ToLowerInvariant() == "true")
+            if (fields.Length > 4 && fields[4].ToLowerInvariant() == "true")
             {
-                list.Add("-show");
+                arguments.Add("-show");
             }
-            return list.ToArray();
+            return arguments.ToArray();
         }
 
         public static void InitCommandLineManager(CommandLineManager manager)

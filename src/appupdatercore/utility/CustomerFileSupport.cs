@@ -114,20 +114,20 @@ namespace appupdatercore.utility
                     string cl = tl.ReadLine();
                     while (cl != null)
                     {
-                        string cl1 = cl.ToLowerInvariant().Trim();
-                        if (cl1.Contains("majorversion") && !cl1.Contains("*"))
+                        string lowered = cl.ToLowerInvariant().Trim();
+                        if (lowered.Contains("majorversion") && !lowered.Contains("*"))
                         {
                             l_sMajorVersion = cl.Split(splitChar, 2)[1].Trim();
                         }
-                        else if (cl1.Contains("minorversion") && !cl1.Contains("*"))
+                        else if (lowered.Contains("minorversion") && !lowered.Contains("*"))
                         {
                             l_sMinorVersion = cl.Split(splitChar, 2)[1].Trim();
                         }
-                        else if (cl1.Contains("buildid") && !cl1.Contains("*"))
+                        else if (lowered.Contains("buildid") && !lowered.Contains("*"))
                         {
                             l_sBuildID = cl.Split(splitChar, 2)[1].Trim();
                         }
-                        else if (cl1.Contains("revision") && !cl1.Contains("*"))
+                        else if (lowered.Contains("revision") && !lowered.Contains("*"))
                         {
                             l_sRevision = cl.Split(splitChar, 2)[1].Trim();
                         }

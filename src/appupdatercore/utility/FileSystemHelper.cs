@@ -72,15 +72,15 @@ namespace appupdatercore.utility
         public static ProcessStartInfo GetWindowsUpdateCommand()
         {
             // Use either the old or the new.
-            string path1 = Environment.SystemDirectory + "\\wuauclt.exe";
+            string path = Environment.SystemDirectory + "\\wuauclt.exe";
             string args = "/ShowWindowsUpdate";
-            if (FileVersionInfo.GetVersionInfo(path1).FileMajorPart < 7)
+            if (FileVersionInfo.GetVersionInfo(path).FileMajorPart < 7)
             {
-                path1 = Environment.SystemDirectory + "\\wupdmgr.exe";
+                path = Environment.SystemDirectory + "\\wupdmgr.exe";
                 args = "";
             }
 
-            return new ProcessStartInfo(path1, args);
+            return new ProcessStartInfo(path, args);
         }
 
         /// <summary>

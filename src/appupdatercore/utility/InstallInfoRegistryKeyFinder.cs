@@ -49,12 +49,12 @@ namespace appupdatercore.utility
             }
 
             // Let's try the old-style locations
-            string a = NativeMethods.GetHKLMRegistryValue(RegistryBaseDir, "ProgRoot");
-            string b = NativeMethods.GetHKLMRegistryValue(RegistryBaseDir, "ProgExe");
+            string progRoot = NativeMethods.GetHKLMRegistryValue(RegistryBaseDir, "ProgRoot");
+            string progExe = NativeMethods.GetHKLMRegistryValue(RegistryBaseDir, "ProgExe");
 
-            if (!string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b))
+            if (!string.IsNullOrEmpty(progRoot) && !string.IsNullOrEmpty(progExe))
             {
-                return System.IO.Path.Combine(a, b);
+                return System.IO.Path.Combine(progRoot, progExe);
             }
 
             return "";

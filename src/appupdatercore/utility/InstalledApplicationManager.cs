@@ -48,7 +48,7 @@ namespace appupdatercore.utility
 
     public class InstalledApplicationManager
     {
-        public static InstalledApplicationRecord LoadMasterRecordFromXml(string fileName)
+        public static InstalledApplicationRecord LoadInstalledApplicationRecordFromXml(string fileName)
         {
             try
             {
@@ -82,7 +82,7 @@ namespace appupdatercore.utility
             }
             catch (Exception e)
             {
-                Logger.Instance.Error("InstalledApplicationManager.LoadMasterRecordFromXml: " + e);
+                Logger.Instance.Error("InstalledApplicationManager.LoadInstalledApplicationRecordFromXml: " + e);
                 return null;
             }
         }
@@ -115,15 +115,15 @@ namespace appupdatercore.utility
             {
                 try
                 {
-                    var record = LoadMasterRecordFromXml(InstallInfoRegistryKeyFinder.GetXmlPath(subkey));
+                    var record = LoadInstalledApplicationRecordFromXml(InstallInfoRegistryKeyFinder.GetXmlPath(subkey));
                     if (record == null)
                     {
                         continue;
                     }
 
-                    string theone = record.Title(language);
+                    string title = record.Title(language);
                     var executionPath = InstallInfoRegistryKeyFinder.GetIconExtractionPath(subkey);
-                    identifiers.Add(BuildIdentifier.CreateFromInstalledApplicationRecord(subkey, theone, executionPath, record));
+                    identifiers.Add(BuildIdentifier.CreateFromInstalledApplicationRecord(subkey, title, executionPath, record));
                 }
                 catch (Exception e)
                 {

@@ -9,28 +9,28 @@ namespace appupdatercore.utility
     {
         public static string FindLanguage(bool bStripEnglish, string languageFile)
         {
-            CultureInfo ci_thread = CultureInfo.CurrentUICulture;
-            string lcid = string.Format("0x{0:X4}", ci_thread.LCID);
+            CultureInfo culture = CultureInfo.CurrentUICulture;
+            string lcid = string.Format("0x{0:X4}", culture.LCID);
             string lang = "";
-            char[] s = "=".ToCharArray();
+            char[] separator = "=".ToCharArray();
 
             using (TextReader reader = File.OpenText(languageFile))
             {
-                string str = reader.ReadLine();
+                string line = reader.ReadLine();
 
                 
-                while (str != null)
+                while (line != null)
                 {
-                    string str1 = str.ToLowerInvariant().Trim();
-                    string[] result1 = str1.Split(s, 2);
-                    string lcid1 = result1[0].Trim();
-                    string lang1 = result1.Length > 1 ? result1[1].Trim() : "";
-                    if (lcid1.ToLowerInvariant() == lcid.ToLowerInvariant())
+                    string entry = line.ToLowerInvariant().Trim();
+                    string[] pair = entry.Split(separator, 2);
+                    string entryLcid = pair[0].Trim();
+                    string entryLang = pair.Length > 1 ? pair[1].Trim() : "";
+                    if (entryLcid.ToLowerInvariant() == lcid.ToLowerInvariant())
                     {
-                        lang = lang1.Split('#')[0].Trim();
+                        lang = entryLang.Split('#')[0].Trim();
                         break;
                     }
-                    str = reader.ReadLine();
+                    line = reader.ReadLine();
                 }
             }
             if (lang == "en")

@@ -5,21 +5,21 @@ namespace appupdatercore.utility
 {
     public class NamedMutex
     {
-        private Mutex mute;
+        private Mutex mutex;
         private bool mutexWasCreated;
         private string m_MutexName = "";
 
-        public bool Lock(string n)
+        public bool Lock(string name)
         {
             bool error = false;
-            m_MutexName = n;
+            m_MutexName = name;
 
             // OpenExisting will attempt to open the existing named mutex.
             // it throws an exception if the mutex does not already exist.
             // -- http://msdn.microsoft.com/en-us/library/system.threading.mutex.openexisting.aspx
             try
             {
-                mute = Mutex.OpenExisting(m_MutexName);
+                mutex = Mutex.OpenExisting(m_MutexName);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -40,7 +40,7 @@ namespace appupdatercore.utility
             
             var mutexSecurity = new MutexSecurity();
             
-            mute = new Mutex(true, m_MutexName, out mutexWasCreated, mutexSecurity);
+            mutex = new Mutex(true, m_MutexName, out mutexWasCreated, mutexSecurity);
 
             // if the mutex was successfully created, mutexWasCreated will be true.
             return mutexWasCreated;
@@ -50,14 +50,14 @@ namespace appupdatercore.utility
         {
             if (mutexWasCreated)
             {
-                mute.ReleaseMutex();
+                mutex.ReleaseMutex();
             }
 
-            if (mute != null)
-                mute.Close();
+            if (mutex != null)
+                mutex.Close();
 
             mutexWasCreated = false;
-            mute = null;
+            mutex = null;
         }
     }
 }
