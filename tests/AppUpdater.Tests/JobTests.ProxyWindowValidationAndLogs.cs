@@ -24,7 +24,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J10_DownloadsGoThroughTheGivenProxyAndItsCredentials()
+        public void DownloadsGoThroughTheGivenProxyAndItsCredentials()
         {
             string install = InstallBehindProxy();
             string master = "http://" + TestProxy.FeedHost + ":" + _main.Feed.Port + "/MasterUpdateRecord.xml";
@@ -56,7 +56,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J10_WithoutTheOptionTheApplicationsConsoleToolGivesTheProxy()
+        public void WithoutTheOptionTheApplicationsConsoleToolGivesTheProxy()
         {
             string install = InstallBehindProxy("application.cui.path", Path.Combine(Product.RepoRoot, "stubs", "ProxyTool", "melvato-cui"));
             using (TestProxy proxy = new TestProxy(null))
@@ -98,7 +98,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J12_AModalWindowEndsWithItsParent()
+        public void AModalWindowEndsWithItsParent()
         {
             string install = _main.Feed.Install();
             Process parent = Process.Start("sleep", "120");
@@ -117,7 +117,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J13_ValidateInfrastructureReportsTheFeedAndAMissingChunk()
+        public void ValidateInfrastructureReportsTheFeedAndAMissingChunk()
         {
             using (Feed feed = Feed.Publish(Build, "1.0.200.00", "--rule", Feed.Rule("PassFailRule", "pass=true;code=0")))
             {
@@ -157,7 +157,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J14_EachRunLogsAtItsLevel()
+        public void EachRunLogsAtItsLevel()
         {
             Dictionary<string, string> user = Product.NewUser();
             string install = _main.Feed.Install("log.level", "error");

@@ -79,7 +79,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J1_TheStartReadsOptionsAndTheLegacyFormAndEndsWithTheirCodes()
+        public void TheStartReadsOptionsAndTheLegacyFormAndEndsWithTheirCodes()
         {
             string install = _main.Feed.Install();
             Assert.Equal(-13, Product.Run(install, null, "-zzz").ExitCode);
@@ -88,7 +88,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J2_CheckForUpdatesAnswersFoundNoneOrUrgentThroughAHint()
+        public void CheckForUpdatesAnswersFoundNoneOrUrgentThroughAHint()
         {
             string install = _main.Feed.Install();
             Assert.Equal(3, Product.Run(install, Product.NewUser(), "-c", Build, "-dmic").ExitCode);
@@ -103,7 +103,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J3_DownloadAndInstallRunsTheInstallerWithItsArgumentsAndReportsIt()
+        public void DownloadAndInstallRunsTheInstallerWithItsArgumentsAndReportsIt()
         {
             Dictionary<string, string> user = Product.NewUser();
             Product.Result result = Product.Run(_main.Feed.Install(), user, "-r", Build, "-auto", "-silent", "-dmic", "-notasks", "-noautolaunch", "-billboard");
@@ -114,7 +114,7 @@ namespace AppUpdater.Tests
             Assert.Contains("RULE(SampleRule.ApiTwoRule)", Log(user));
             Assert.NotEmpty(FilesOf(user, "*board.html"));
 
-            // J11: one UpdateDownload and one UpdateStart record of this run in the Firehose stream
+            // Tracking: one UpdateDownload and one UpdateStart record of this run in the Firehose stream
             string[] records = File.ReadAllLines(Path.Combine(user["FIREHOSE_STANDIN_DIR"], "bart-tracking-customer"));
             Assert.Equal(2, records.Length);
             Assert.StartsWith("{\"bundle_install_event\":\"UpdateDownload\",\"update_launch_context\":\"Primary\",\"system_id\":\"", records[0]);
@@ -129,7 +129,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J3_AFailedInstallAsksToBeRunAgain()
+        public void AFailedInstallAsksToBeRunAgain()
         {
             Dictionary<string, string> user = Product.NewUser();
             user["PAYLOAD_EXIT_CODE"] = "1603";
@@ -138,7 +138,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J4_WithoutAnOptionTheRegistrysApplicationsThatHaveAnUpdateAreUpdated()
+        public void WithoutAnOptionTheRegistrysApplicationsThatHaveAnUpdateAreUpdated()
         {
             // two applications, each run against a feed for only one of them: whichever the registry lists first,
             // one run has the build without an update first
@@ -156,7 +156,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J5_CrashSoUpdateInstallsWhenTheCheckFindsAnUpdateElseEndsWithItsCode()
+        public void CrashSoUpdateInstallsWhenTheCheckFindsAnUpdateElseEndsWithItsCode()
         {
             InstalledApplication("1.0.999.00", "MelvaTo");
             Assert.Equal(2, Product.Run(_main.Feed.Install(), Product.NewUser(), "-x", "-auto", "-dmic").ExitCode);
@@ -177,7 +177,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J6_TheLauncherCallbackInstallsTheCertificateGroupAndStartsOnlyASignedLauncher()
+        public void TheLauncherCallbackInstallsTheCertificateGroupAndStartsOnlyASignedLauncher()
         {
             X509Certificate2 vendor = new X509Certificate2(Path.Combine(_main.Feed.Root, "certs", "vendor.cer"));
             X509Store store = new X509Store("PelviMex, Inc.", StoreLocation.LocalMachine);
@@ -204,7 +204,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J7_TheDebugUIShowsAStateAndNeedsAnInstalledApplication()
+        public void TheDebugUIShowsAStateAndNeedsAnInstalledApplication()
         {
             string install = _main.Feed.Install();
             Assert.Equal(-36, Product.Run(install, Product.NewUser(), "-debugui", "RulesFailed", "-dmic").ExitCode);
@@ -219,7 +219,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J15_APluginInstallWhoseSmbiosReadThrowsEndsTheRun()
+        public void APluginInstallWhoseSmbiosReadThrowsEndsTheRun()
         {
             // WMI is absent under Mono: the install worker throws, and the run exits as UpdateAction(Exit) gives (6)
             Dictionary<string, string> user = Product.NewUser();
@@ -228,7 +228,7 @@ namespace AppUpdater.Tests
         }
 
         [Fact]
-        public void J8_AFailingRuleEndsTheCheckAndTheAutomatedInstallWithItsCode()
+        public void AFailingRuleEndsTheCheckAndTheAutomatedInstallWithItsCode()
         {
             using (Feed failing = Feed.Publish(Build, "1.0.200.00", "--rule", Feed.Rule("PassFailRule", "pass=true;code=0"), "--rule", Feed.Rule("ApiTwoRule", "pass=false;code=77")))
             {
